@@ -1,0 +1,10 @@
+namespace GeoCampus.Views;
+
+public partial class GestCompte : global::Microsoft.Maui.Controls.ContentPage
+{
+    public GestCompte()
+    {
+        // Loads the XAML, which creates a fresh DashboardAdminUViewModel as binding context.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using GeoCampus.Models;
+using GeoCampus.Services;
+using GeoCampus.ViewModels;
+using Microsoft.Maui.Controls;
+
+namespace GeoCampus.Views;
+public partial class ListeInfra : ContentPage
+{
+	public ListeInfra()
+	{
+		// Loads the XAML, which is what makes the x:Reference names resolvable.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,19 @@
+using GeoCampus.Services;
+using GeoCampus.Models;
+using Supabase.Postgrest.Exceptions;
+using Newtonsoft.Json.Linq;
+
+namespace GeoCampus.Views;
+
+public partial class ModifierInfra : ContentPage
+{
+    private sealed partial class InfraContext
+    {
+        /// <summary>
+        /// Declared explicitly so a parameterless constructor stays available alongside any others.
+        /// </summary>
+        public InfraContext()
+        {
+        }
+    }
+}
