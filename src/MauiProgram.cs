@@ -87,7 +87,7 @@ namespace GeoCampus
             builder.Services.AddSingleton<ListeTraitements>();
 
             builder.Services.AddSingleton<ListeTraitementsAdminEViewModel>();
-            builder.Services.AddSingleton<ListeTraitementAdminEViewModel>();
+            builder.Services.AddSingleton<ListeTraitementsAdminE>();
 
             builder.Services.AddSingleton<PagePrincipalViewModel>();
             builder.Services.AddSingleton<GeoCampusLocalDB>();

@@ -268,9 +268,9 @@ namespace GeoCampus.ViewModels
                 var structInSearch = (Salle)SelectedStructInSearch;
                 NomField = structInSearch.Nom;
                 DescripField = structInSearch.Description;
-                // A non-empty Tag marks a special room and puts its capacity in Contenance2; an
-                // ordinary room uses Contenance.
-                if (!string.IsNullOrWhiteSpace(structInSearch.Tag)) // si la salle est particulière
+                // A Tag other than "n/a" marks a special room and puts its capacity in Contenance2;
+                // an ordinary room uses Contenance.
+                if (structInSearch.Tag != "n/a") // si la salle est particulière
                 {
                     SelectedTypeIndex = 2;
                     // Cases must match the TypesDeSalle strings exactly; an unknown tag leaves

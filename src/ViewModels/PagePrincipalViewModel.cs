@@ -44,6 +44,8 @@ using GeolocatorPlugin;
 using GeolocatorPlugin.Abstractions;
 using GeoCampus.Services;
 using SQLite;
+using Map = Mapsui.Map;
+using Position = GeolocatorPlugin.Abstractions.Position;
 
 namespace GeoCampus.ViewModels;
 
@@ -166,13 +168,12 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
         displayedMap = new Map();
         // Style is null so that each point's own symbol and label styles decide how it looks.
-        // IsMapInfoLayer makes the points respond to taps.
+        // Taps on the map are looked up in this layer (DisplayedMap_Info).
         pointsLayer = new MemoryLayer
         {
             Name = "Points",
             Style = null,
-            Features = new List<IFeature>(),
-            IsMapInfoLayer = true
+            Features = new List<IFeature>()
         };
 
         // The wide dark red line sits under the narrower violet one, which gives the route an
@@ -1065,20 +1066,21 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
     private void DisplayedMap_Info(object sender, MapInfoEventArgs e)
     {
+        var mapInfo = e.GetMapInfo(new[] { pointsLayer });
         // If it's not a busy state the structure on which we clicked is going to be selected and we try to move to it
-        if((e.MapInfo?.Feature != null) && (e.MapInfo.Feature is PointFeature) && (IsNotBusy))
+        if((mapInfo?.Feature != null) && (mapInfo.Feature is PointFeature) && (IsNotBusy))
         {
-            SelectedStructInSearch = e.MapInfo.Feature["struct"];
+            SelectedStructInSearch = mapInfo.Feature["struct"];
             selectedStructNavigation = SelectedStructInSearch;
             MoveAndShowDetail();
         }
     }
 
     /// <summary>
-    /// Registers a new bitmap on every call and returns its id, or -1 for an unknown type or a
-    /// missing resource.
+    /// Reads the embedded image on every call and returns it as an image source, or null for an
+    /// unknown type or a missing resource.
     /// </summary>
-    private int GetBitmapId(string typeStruct)
+    private string GetBitmapId(string typeStruct)
     {
         try
         {
@@ -1093,7 +1095,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 {
                     var memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
-                    return BitmapRegistry.Instance.Register(memoryStream); // Fournit l'identifiant de l'image
+                    return "base64-content://" + Convert.ToBase64String(memoryStream.ToArray()); // Fournit l'image
                 }
             }
             else if (typeStruct == "infra")
@@ -1104,7 +1106,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 {
                     var memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
-                    return BitmapRegistry.Instance.Register(memoryStream); // Fournit l'identifiant de l'image
+                    return "base64-content://" + Convert.ToBase64String(memoryStream.ToArray()); // Fournit l'image
                 }
             }
             else if (typeStruct == "sal")
@@ -1115,7 +1117,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 {
                     var memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
-                    return BitmapRegistry.Instance.Register(memoryStream); // Fournit l'identifiant de l'image
+                    return "base64-content://" + Convert.ToBase64String(memoryStream.ToArray()); // Fournit l'image
                 }
             }
             else if (typeStruct == "location")
@@ -1125,19 +1127,19 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 {
                     var memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
-                    return BitmapRegistry.Instance.Register(memoryStream);
+                    return "base64-content://" + Convert.ToBase64String(memoryStream.ToArray());
                 }
             }
-            return -1;
+            return null;
         }
         catch (System.Exception ex)
         {
             ExceptionsHandler.LogException(ex);
-            return -1;
+            return null;
         }
     }
 
-    private SymbolStyle CreateStyle(string type)
+    private ImageStyle CreateStyle(string type)
     {
         // This vertical offset lifts the pin image so that its tip, not its centre, sits on the
         // location.
@@ -1145,10 +1147,10 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
         var bitmapId = GetBitmapId(type);
 
-        return new SymbolStyle
+        return new ImageStyle
         {
-            BitmapId = bitmapId,
-            SymbolOffset = new Offset(0.0, offsety, false),
+            Image = bitmapId,
+            Offset = new Offset(0.0, offsety),
             SymbolScale = 0.07,
         };
     }
@@ -1165,7 +1167,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 Size = 14, // Réduire la taille du texte
                 FontFamily = "Ubuntu" // Ajuster la police 
             },
-            Offset = new Offset(0.0, 10.0, false),
+            Offset = new Offset(0.0, 10.0),
             HorizontalAlignment = LabelStyle.HorizontalAlignmentEnum.Center,
             VerticalAlignment = LabelStyle.VerticalAlignmentEnum.Center,
             Halo = new Pen(Mapsui.Styles.Color.White, 1d)
@@ -1173,13 +1175,13 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
     }
 
-    private SymbolStyle CreateStyleMyLocation(string type)
+    private ImageStyle CreateStyleMyLocation(string type)
     {
         var bitmapId = GetBitmapId(type);
 
-        return new SymbolStyle
+        return new ImageStyle
         {
-            BitmapId = bitmapId,
+            Image = bitmapId,
             SymbolScale = 0.03
         };
     }

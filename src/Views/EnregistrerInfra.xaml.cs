@@ -5,6 +5,9 @@ namespace GeoCampus.Views
 {
     public partial class EnregistrerInfra : ContentPage
     {
+        // Nom de la page, posé par InitializeComponent (EnregistrerInfra.2).
+        private EnregistrerInfra EnreInfra;
+
         /// <summary>
         /// View model arrives by constructor injection, so the page needs DI registration.
         /// </summary>

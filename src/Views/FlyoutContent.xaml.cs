@@ -1,5 +1,3 @@
-using GeoCampus.DbContext;
-using GeoCampus.Model;
 using GeoCampus.ViewModels;
 
 namespace GeoCampus.Views;

@@ -6,9 +6,10 @@ using Microsoft.Maui.Controls;
 namespace GeoCampus.Views;
 public partial class ListeInfra : ContentPage
 {
-	public ListeInfra()
+	public ListeInfra(ListeInfraViewModel vm)
 	{
 		// Loads the XAML, which is what makes the x:Reference names resolvable.
 		InitializeComponent();
+		BindingContext = vm;
 	}
 }

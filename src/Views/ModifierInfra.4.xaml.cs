@@ -1,7 +1,5 @@
 using GeoCampus.Services;
 using GeoCampus.Models;
-using Supabase.Postgrest.Exceptions;
-using Newtonsoft.Json.Linq;
 
 namespace GeoCampus.Views;
 

@@ -9,8 +9,9 @@ public partial class SolliciterInfra : ContentPage
     /// <summary>
     /// Bindings in the XAML resolve against a SolliciterInfraViewModel assigned as BindingContext.
     /// </summary>
-    public SolliciterInfra()
+    public SolliciterInfra(SolliciterInfraViewModel vm)
     {
         InitializeComponent();
+        BindingContext = vm;
     }
 }

@@ -1,0 +1,14 @@
+using GeoCampus.ViewModels;
+using Microsoft.Maui.Controls;
+
+namespace GeoCampus.Views;
+
+public partial class ListeDemanRecu : ContentPage
+{
+    public ListeDemanRecu(ListeDemanReViewModel vm)
+    {
+        InitializeComponent();
+        // Après InitializeComponent : le Loaded lance la commande de chargement de ce view model.
+        BindingContext = vm;
+    }
+}
