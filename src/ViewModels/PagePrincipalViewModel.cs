@@ -947,6 +947,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
         else
         {
             ((List<IFeature>)myLoc.Features)[0] = new PointFeature(posG);
+            myLoc.FeaturesWereModified();
             DisplayedMap.RefreshGraphics();
         }
     }
@@ -1279,6 +1280,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                     ((List<IFeature>)pointsLayer.Features).Add(point);
             }
 
+            pointsLayer.FeaturesWereModified();
             DisplayedMap.RefreshGraphics();
             return true;
         }
