@@ -74,6 +74,7 @@ public sealed class AppHost : IDisposable
         Ui.Invoke(() =>
         {
             Device.Install(Ui);
+            FollowErrorLog();
             DependencyService.RegisterSingleton<IFontNamedSizeService>(new HostFontSizes());
             MauiApp = MauiProgram.CreateMauiApp();
             // the application, then its window (scoped services) with AppShell, each given a handler
@@ -285,6 +286,8 @@ public sealed class AppHost : IDisposable
                 foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
                     SendTapped.Invoke(tap, [view, null]);
                 return null;
+            // a search bar: its keyboard's search key (SearchCommand)
+            case SearchBar search: search.OnSearchButtonPressed(); return null;
             case InputView: return $"[{target.Number}] is a text field: type {target.Number} TEXT";
             case Picker: return $"[{target.Number}] is a picker: pick {target.Number} ITEM";
             case DatePicker: return $"[{target.Number}] is a date: date {target.Number} YYYY-MM-DD";
@@ -380,6 +383,17 @@ public sealed class AppHost : IDisposable
         if (map?.Map == null) return "no map on this screen";
         map.Tap(new Mapsui.MPoint(x, y));
         return null;
+    }
+
+    // ExceptionsHandler takes its log path once (a static) from the app data folder. On the phone each start is a
+    // new process; starts made here share one: same file name, in this start's app data folder.
+    private static string _logFolder, _logPath;
+    private void FollowErrorLog()
+    {
+        var field = typeof(GeoCampus.Handlers.ExceptionsHandler).GetField("LogFilePath", BindingFlags.Static | BindingFlags.NonPublic);
+        if (field == null) return;
+        if (_logPath == null) (_logFolder, _logPath) = (Device.AppDataDirectory, (string)field.GetValue(null));
+        field.SetValue(null, Path.Combine(Device.AppDataDirectory, Path.GetRelativePath(_logFolder, _logPath)));
     }
 
     public void Dispose() => Ui.Stop();

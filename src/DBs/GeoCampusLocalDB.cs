@@ -416,9 +416,9 @@ namespace GeoCampus.DBs
 
                     //PhotoDestination
                     string PathToDefaultImg = await GetDefaultImInfraPath();
-                    // Every photo row, new or existing, is reset to the default image path, so a
-                    // previously cached local path is lost and the photo is downloaded again on
-                    // its next open. Files of photos still present are not deleted here.
+                    // A new photo row points at the default image until its photo is downloaded;
+                    // an existing row keeps the local file it points at (the cached photo stays
+                    // shown, and is deleted with its structure).
                     foreach (PhotoDestination pho in tablePhotoDest.Models)
                     {
                         var p = new PhotoDestinationLite
@@ -435,6 +435,7 @@ namespace GeoCampus.DBs
                         }
                         else
                         {
+                            p.CheminVersDestination = searchInLocalDb.CheminVersDestination;
                             await Database.UpdateAsync(p);
                         }
                     }

@@ -279,7 +279,7 @@ namespace GeoCampus.ViewModels
         }
 
         /// <summary>
-        /// ModifierCompte : nouvelle adresse mail et nouveau mot de passe du compte affiché.
+        /// ModifierCompte : nouvelle adresse mail et/ou nouveau mot de passe du compte affiché.
         /// </summary>
         private async void Modif()
         {
@@ -291,9 +291,9 @@ namespace GeoCampus.ViewModels
                 await Shell.Current.DisplayAlert("Oubli ?", "Veuillez choisir le propriétaire d'un compte.", "OK");
                 return;
             }
-            if (string.IsNullOrWhiteSpace(EMail) || string.IsNullOrWhiteSpace(NouveauMotDePasse))
+            if (string.IsNullOrWhiteSpace(EMail))
             {
-                await Shell.Current.DisplayAlert("Oubli ?", "Veuillez renseigner tous les champs (E-Mail et Nouveau mot de passe).", "OK");
+                await Shell.Current.DisplayAlert("Oubli ?", "Veuillez renseigner l'adresse mail du compte.", "OK");
                 return;
             }
             if (!IsValidEmail(EMail))
@@ -322,7 +322,8 @@ namespace GeoCampus.ViewModels
                     {
                         IdCompte = CompteSelected.IdCompte,
                         EMail = EMail,
-                        MotDePasse = SupaDataBase.HashPassword(NouveauMotDePasse),
+                        // Nouveau mot de passe laissé vide : l'ancien est gardé
+                        MotDePasse = string.IsNullOrWhiteSpace(NouveauMotDePasse) ? CompteSelected.MotDePasse : SupaDataBase.HashPassword(NouveauMotDePasse),
                         Proprietaire = CompteSelected.Proprietaire,
                         IdTypeCompte = CompteSelected.IdTypeCompte
                     };

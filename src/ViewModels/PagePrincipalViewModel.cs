@@ -907,7 +907,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 }
                 // Once is true only for the first fix after tracking starts or restarts. That fix
                 // centres the map and re-registers the compass when navigation is on.
-                if (Once)
+                if (Once && pointExist)
                 {
                     if (IsNavigating)
                         NavigationMode();

@@ -177,10 +177,22 @@ internal sealed class PopupPresentation
             }
             else
             {
-                // Une autre page modale est au-dessus : on retire d'abord celles-ci.
-                while (navigation.ModalStack.Count > 0 && IsOnModalStack())
+                // Des pages ont été ouvertes pendant que le popup était affiché (Shell les empile au-dessus
+                // de sa page modale). Sur le téléphone le popup est un dialogue hors de la pile : ces pages
+                // restent ouvertes quand il se ferme. On les retire, on ferme le popup, puis on les remet
+                // (empilées, ou modales si elles l'étaient vraiment).
+                var above = new List<Page>();
+                while (navigation.ModalStack.Count > 0 && !ReferenceEquals(navigation.ModalStack[^1], page))
                 {
-                    await navigation.PopModalAsync(false);
+                    above.Insert(0, await navigation.PopModalAsync(false));
+                }
+                await navigation.PopModalAsync(false);
+                foreach (var reopened in above)
+                {
+                    if (Shell.GetPresentationMode(reopened).HasFlag(PresentationMode.Modal))
+                        await navigation.PushModalAsync(reopened, false);
+                    else
+                        await navigation.PushAsync(reopened, false);
                 }
             }
         }
