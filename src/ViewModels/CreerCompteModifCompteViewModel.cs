@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Text.RegularExpressions;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -81,55 +79,6 @@ namespace GeoCampus.ViewModels
             CommandDeconnexion = new RelayCommand(Deco);
         }
 
-        private bool IsValidEmail(string email)
-        {
-            if (string.IsNullOrWhiteSpace(email))
-            {
-                return false;
-            }
-
-            // Normalise l’email pour gérer les caractères internationalisés
-            try
-            {
-                email = Regex.Replace(
-                    email,
-                    @"(@)(.+)$",
-                    DomainMapper,
-                    RegexOptions.None,
-                    TimeSpan.FromMilliseconds(200));
-            }
-            catch (RegexMatchTimeoutException)
-            {
-                return false;
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
-
-            // Expression régulière pour valider un email
-            try
-            {
-                return Regex.IsMatch(
-                    email,
-                    @"^[^@\s]+@[^@\s]+\.[^@\s]+$",
-                    RegexOptions.IgnoreCase,
-                    TimeSpan.FromMilliseconds(250));
-            }
-            catch (RegexMatchTimeoutException)
-            {
-                return false;
-            }
-
-            string DomainMapper(Match match)
-            {
-                // Utilise IdnMapping pour gérer les noms de domaines internationalisés
-                IdnMapping idn = new IdnMapping();
-                string domainName = idn.GetAscii(match.Groups[2].Value);
-                return match.Groups[1].Value + domainName;
-            }
-        }
-
         /// <summary>
         /// Le propriétaire choisi dans le Picker, ou null si aucun.
         /// </summary>
@@ -190,7 +139,7 @@ namespace GeoCampus.ViewModels
                 await Shell.Current.DisplayAlert("Oubli ?", "Veuillez renseigner tous les champs (E-Mail, Mot de passe et Propriétaire).", "OK");
                 return;
             }
-            if (!IsValidEmail(EMail))
+            if (!SeConnecterViewModel.IsValidEmail(EMail))
             {
                 await AlertMailInvalide();
                 return;
@@ -296,7 +245,7 @@ namespace GeoCampus.ViewModels
                 await Shell.Current.DisplayAlert("Oubli ?", "Veuillez renseigner l'adresse mail du compte.", "OK");
                 return;
             }
-            if (!IsValidEmail(EMail))
+            if (!SeConnecterViewModel.IsValidEmail(EMail))
             {
                 await AlertMailInvalide();
                 return;
@@ -413,7 +362,7 @@ namespace GeoCampus.ViewModels
                 await Shell.Current.DisplayAlert("Oubli ?", "Veuillez renseigner tous les champs (E-Mail et Mot de passe).", "OK");
                 return false;
             }
-            if (!IsValidEmail(email))
+            if (!SeConnecterViewModel.IsValidEmail(email))
             {
                 await AlertMailInvalide();
                 return false;

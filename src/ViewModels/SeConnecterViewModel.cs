@@ -48,7 +48,7 @@ namespace GeoCampus.ViewModels
             CommandUnlockHamburgerMenu = new RelayCommand(UnlockHamburgerMenu);
         }
 
-        private bool IsValidEmail(string email)
+        internal static bool IsValidEmail(string email)
         {
             // Null, empty or blank input is rejected before any regex runs.
             if (string.IsNullOrWhiteSpace(email))
