@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GeoCampus.Handlers;
 using GeoCampus.Models;
 using GeoCampus.Services;
 using Microsoft.Maui.Controls;
@@ -153,42 +152,34 @@ namespace GeoCampus.ViewModels
             }
 
             IsBusy = true;
-            try
+            if (await supa.CheckMailExist(EMail))
             {
-                if (await supa.CheckMailExist(EMail))
+                await AlertMailUtilise();
+            }
+            else if (await supa.GetAccount(proprio) != null)
+            {
+                await Shell.Current.DisplayAlert("Erreur", "Ce propriétaire possède déjà un compte.", "OK");
+            }
+            else
+            {
+                Compte compte = new Compte
                 {
-                    await AlertMailUtilise();
-                }
-                else if (await supa.GetAccount(proprio) != null)
+                    EMail = EMail,
+                    MotDePasse = SupaDataBase.HashPassword(MotDePasse),
+                    Proprietaire = proprio,
+                    IdTypeCompte = TypeAdminE
+                };
+                if (await supa.CreateAccount(compte))
                 {
-                    await Shell.Current.DisplayAlert("Erreur", "Ce propriétaire possède déjà un compte.", "OK");
+                    await Shell.Current.DisplayAlert("Succès", "Le compte de " + proprio + " a bien été créé.", "OK");
+                    EMail = string.Empty;
+                    MotDePasse = string.Empty;
+                    SelectedIndex = -1;
                 }
                 else
                 {
-                    Compte compte = new Compte
-                    {
-                        EMail = EMail,
-                        MotDePasse = SupaDataBase.HashPassword(MotDePasse),
-                        Proprietaire = proprio,
-                        IdTypeCompte = TypeAdminE
-                    };
-                    if (await supa.CreateAccount(compte))
-                    {
-                        await Shell.Current.DisplayAlert("Succès", "Le compte de " + proprio + " a bien été créé.", "OK");
-                        EMail = string.Empty;
-                        MotDePasse = string.Empty;
-                        SelectedIndex = -1;
-                    }
-                    else
-                    {
-                        await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la création de ce compte.", "OK");
-                    }
+                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la création de ce compte.", "OK");
                 }
-            }
-            catch (Exception ex)
-            {
-                ExceptionsHandler.LogException(ex);
-                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la création de ce compte.", "OK");
             }
             IsBusy = false;
         }
@@ -259,39 +250,31 @@ namespace GeoCampus.ViewModels
             }
 
             IsBusy = true;
-            try
+            if (!string.Equals(EMail, CompteSelected.EMail, StringComparison.OrdinalIgnoreCase) && await supa.CheckMailExist(EMail))
             {
-                if (!string.Equals(EMail, CompteSelected.EMail, StringComparison.OrdinalIgnoreCase) && await supa.CheckMailExist(EMail))
+                await AlertMailUtilise();
+            }
+            else
+            {
+                Compte compte = new Compte
                 {
-                    await AlertMailUtilise();
+                    IdCompte = CompteSelected.IdCompte,
+                    EMail = EMail,
+                    // Nouveau mot de passe laissé vide : l'ancien est gardé
+                    MotDePasse = string.IsNullOrWhiteSpace(NouveauMotDePasse) ? CompteSelected.MotDePasse : SupaDataBase.HashPassword(NouveauMotDePasse),
+                    Proprietaire = CompteSelected.Proprietaire,
+                    IdTypeCompte = CompteSelected.IdTypeCompte
+                };
+                if (await supa.UpdateAccount(compte))
+                {
+                    CompteSelected = compte;
+                    NouveauMotDePasse = string.Empty;
+                    await Shell.Current.DisplayAlert("Succès", "Le compte de " + compte.Proprietaire + " a bien été modifié.", "OK");
                 }
                 else
                 {
-                    Compte compte = new Compte
-                    {
-                        IdCompte = CompteSelected.IdCompte,
-                        EMail = EMail,
-                        // Nouveau mot de passe laissé vide : l'ancien est gardé
-                        MotDePasse = string.IsNullOrWhiteSpace(NouveauMotDePasse) ? CompteSelected.MotDePasse : SupaDataBase.HashPassword(NouveauMotDePasse),
-                        Proprietaire = CompteSelected.Proprietaire,
-                        IdTypeCompte = CompteSelected.IdTypeCompte
-                    };
-                    if (await supa.UpdateAccount(compte))
-                    {
-                        CompteSelected = compte;
-                        NouveauMotDePasse = string.Empty;
-                        await Shell.Current.DisplayAlert("Succès", "Le compte de " + compte.Proprietaire + " a bien été modifié.", "OK");
-                    }
-                    else
-                    {
-                        await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
-                    }
+                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
                 }
-            }
-            catch (Exception ex)
-            {
-                ExceptionsHandler.LogException(ex);
-                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
             }
             IsBusy = false;
         }
@@ -321,24 +304,16 @@ namespace GeoCampus.ViewModels
                 return;
 
             IsBusy = true;
-            try
+            if (await supa.DeleteAccount(CompteSelected))
             {
-                if (await supa.DeleteAccount(CompteSelected))
-                {
-                    await Shell.Current.DisplayAlert("Succès", "Le compte de " + CompteSelected.Proprietaire + " a bien été supprimé.", "OK");
-                    CompteSelected = null;
-                    EMail = string.Empty;
-                    NouveauMotDePasse = string.Empty;
-                    SelectedIndex = -1;
-                }
-                else
-                {
-                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la suppression de ce compte.", "OK");
-                }
+                await Shell.Current.DisplayAlert("Succès", "Le compte de " + CompteSelected.Proprietaire + " a bien été supprimé.", "OK");
+                CompteSelected = null;
+                EMail = string.Empty;
+                NouveauMotDePasse = string.Empty;
+                SelectedIndex = -1;
             }
-            catch (Exception ex)
+            else
             {
-                ExceptionsHandler.LogException(ex);
                 await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la suppression de ce compte.", "OK");
             }
             IsBusy = false;
@@ -377,36 +352,28 @@ namespace GeoCampus.ViewModels
 
             bool done = false;
             IsBusy = true;
-            try
+            Compte compte = await supa.GetAccountByType(idTypeCompte);
+            if (compte == null)
             {
-                Compte compte = await supa.GetAccountByType(idTypeCompte);
-                if (compte == null)
+                await Shell.Current.DisplayAlert("Erreur", "Le compte " + nomCompte + " est introuvable.", "OK");
+            }
+            else if (!string.Equals(email, compte.EMail, StringComparison.OrdinalIgnoreCase) && await supa.CheckMailExist(email))
+            {
+                await AlertMailUtilise();
+            }
+            else
+            {
+                compte.EMail = email;
+                compte.MotDePasse = SupaDataBase.HashPassword(motDePasse);
+                if (await supa.UpdateAccount(compte))
                 {
-                    await Shell.Current.DisplayAlert("Erreur", "Le compte " + nomCompte + " est introuvable.", "OK");
-                }
-                else if (!string.Equals(email, compte.EMail, StringComparison.OrdinalIgnoreCase) && await supa.CheckMailExist(email))
-                {
-                    await AlertMailUtilise();
+                    done = true;
+                    await Shell.Current.DisplayAlert("Succès", "Les identifiants du compte " + nomCompte + " ont bien été modifiés.", "OK");
                 }
                 else
                 {
-                    compte.EMail = email;
-                    compte.MotDePasse = SupaDataBase.HashPassword(motDePasse);
-                    if (await supa.UpdateAccount(compte))
-                    {
-                        done = true;
-                        await Shell.Current.DisplayAlert("Succès", "Les identifiants du compte " + nomCompte + " ont bien été modifiés.", "OK");
-                    }
-                    else
-                    {
-                        await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
-                    }
+                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
                 }
-            }
-            catch (Exception ex)
-            {
-                ExceptionsHandler.LogException(ex);
-                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de la modification de ce compte.", "OK");
             }
             IsBusy = false;
             return done;

@@ -151,12 +151,5 @@ internal sealed class GeolocatorImplementation : IGeolocator
         PositionError?.Invoke(this, new PositionErrorEventArgs(error));
     }
 
-    static Position ToPosition(Location location) => new(location.Latitude, location.Longitude)
-    {
-        Timestamp = location.Timestamp,
-        Altitude = location.Altitude ?? 0,
-        Accuracy = location.Accuracy ?? 0,
-        Heading = location.Course ?? 0,
-        Speed = location.Speed ?? 0
-    };
+    static Position ToPosition(Location location) => new(location.Latitude, location.Longitude);
 }

@@ -15,8 +15,7 @@ namespace Mapsui.UI.Maui;
 /// reçoit une fenêtre de la taille d'un téléphone (<see cref="ViewportWidth"/> x
 /// <see cref="ViewportHeight"/>) ; les animations du Navigator (CenterOn(x, y, 500), ZoomIn(500)…)
 /// avancent grâce à un minuteur du dispatcher qui ne tourne que pendant une animation. Un appui
-/// (<see cref="Tap(MPoint)"/>) lève <see cref="SingleTap"/>, puis Map.Tapped, puis Map.Info et
-/// <see cref="Info"/> avec de quoi obtenir le MapInfo de ce qui se trouve à cet endroit.
+/// (<see cref="Tap(MPoint)"/>) lève <see cref="SingleTap"/>, puis Map.Tapped, puis Map.Info avec de quoi obtenir le MapInfo de ce qui se trouve à cet endroit.
 /// </summary>
 public class MapControl : View
 {
@@ -51,12 +50,6 @@ public class MapControl : View
     /// <summary>Appui simple sur la carte (avant Map.Info ; Handled = true l'arrête là).</summary>
     public event EventHandler<TappedEventArgs> SingleTap;
 
-    /// <summary>Levé après Map.Info pour chaque appui non traité.</summary>
-    public event EventHandler<MapInfoEventArgs> Info;
-
-    /// <summary>Vrai pendant qu'une animation du Navigator avance (le minuteur tourne).</summary>
-    public bool IsAnimating => animationTimer is not null;
-
     /// <summary>Appui à une position du monde (coordonnées de la carte).</summary>
     public void Tap(MPoint worldPosition)
     {
@@ -89,7 +82,6 @@ public class MapControl : View
 
         var mapInfoEventArgs = new MapInfoEventArgs(screenPosition, worldPosition, GestureType.SingleTap, map, GetMapInfo, GetRemoteMapInfoAsync);
         map.OnMapInfo(mapInfoEventArgs); // Map.Info
-        Info?.Invoke(this, mapInfoEventArgs);
     }
 
     /// <summary>

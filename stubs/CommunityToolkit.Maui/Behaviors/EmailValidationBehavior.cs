@@ -7,17 +7,13 @@ namespace CommunityToolkit.Maui.Behaviors;
 
 /// <summary>
 /// Valide le texte de la vue (Entry, Editor… : propriété Text) comme adresse e-mail selon
-/// <see cref="Flags"/>, met à jour <see cref="IsValid"/>/<see cref="IsNotValid"/> et applique
+/// <see cref="Flags"/>, met à jour <see cref="IsValid"/> et applique
 /// <see cref="ValidStyle"/> ou <see cref="InvalidStyle"/> à la vue.
 /// </summary>
 public class EmailValidationBehavior : BaseBehavior<VisualElement>
 {
     public static readonly BindableProperty IsValidProperty =
-        BindableProperty.Create(nameof(IsValid), typeof(bool), typeof(EmailValidationBehavior), true, BindingMode.OneWayToSource,
-            propertyChanged: (b, _, v) => b.SetValue(IsNotValidProperty, !(bool)v));
-
-    public static readonly BindableProperty IsNotValidProperty =
-        BindableProperty.Create(nameof(IsNotValid), typeof(bool), typeof(EmailValidationBehavior), false, BindingMode.OneWayToSource);
+        BindableProperty.Create(nameof(IsValid), typeof(bool), typeof(EmailValidationBehavior), true, BindingMode.OneWayToSource);
 
     public static readonly BindableProperty ValidStyleProperty =
         BindableProperty.Create(nameof(ValidStyle), typeof(Style), typeof(EmailValidationBehavior),
@@ -44,12 +40,6 @@ public class EmailValidationBehavior : BaseBehavior<VisualElement>
         set => SetValue(IsValidProperty, value);
     }
 
-    public bool IsNotValid
-    {
-        get => (bool)GetValue(IsNotValidProperty);
-        set => SetValue(IsNotValidProperty, value);
-    }
-
     public Style ValidStyle
     {
         get => (Style)GetValue(ValidStyleProperty);
@@ -69,7 +59,7 @@ public class EmailValidationBehavior : BaseBehavior<VisualElement>
     }
 
     /// <summary>Vrai si <paramref name="value"/> est une adresse e-mail bien formée.</summary>
-    public static bool IsValidEmail(string value)
+    static bool IsValidEmail(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

@@ -18,8 +18,6 @@ public class Position
         Longitude = longitude;
     }
 
-    public DateTimeOffset Timestamp { get; set; }
-
     /// <summary>Latitude en degrés (-90..90).</summary>
     public double Latitude
     {
@@ -54,16 +52,4 @@ public class Position
 
     /// <summary>Vrai quand latitude et longitude ont été fournies.</summary>
     public bool HasLatitudeLongitude => hasLatitude && hasLongitude;
-
-    /// <summary>Altitude en mètres.</summary>
-    public double Altitude { get; set; }
-
-    /// <summary>Précision horizontale en mètres.</summary>
-    public double Accuracy { get; set; }
-
-    /// <summary>Cap en degrés par rapport au nord.</summary>
-    public double Heading { get; set; }
-
-    /// <summary>Vitesse en m/s.</summary>
-    public double Speed { get; set; }
 }
