@@ -102,11 +102,8 @@ public sealed class Screen
                 Line($"{pad}[{Add("button", it, ib)}] ({it}){off}");
                 return;
             case Image image:
-                if (tappable)
-                {
-                    var im = ImageName(image.Source);
-                    Line($"{pad}[{Add("tap", im, image)}] image {im}{off}");
-                }
+                var im = ImageName(image.Source);
+                Line(tappable ? $"{pad}[{Add("tap", im, image)}] image {im}{off}" : $"{pad}image {im}{off}");
                 return;
             case SearchBar or Entry or Editor:
                 var input = (InputView)element;

@@ -86,8 +86,8 @@ public class MapControl : View
 
     /// <summary>
     /// Ce qui se trouve à <paramref name="screenPosition"/> dans <paramref name="layers"/> (du dessus
-    /// vers le dessous, le plus proche d'abord dans une couche) : un point est touché dans le rayon
-    /// de son symbole, une ligne ou une surface dans son emprise élargie de quelques pixels.
+    /// vers le dessous, le point le plus proche d'abord dans une couche) : un point est touché là où
+    /// son symbole est dessiné, une ligne ou une surface dans son emprise élargie de quelques pixels.
     /// </summary>
     public MapInfo GetMapInfo(ScreenPosition screenPosition, IEnumerable<ILayer> layers)
     {
@@ -183,36 +183,48 @@ public class MapControl : View
     static bool IsStyleVisible(IStyle style, double resolution) =>
         style.Enabled && style.Opacity > 0 && resolution >= style.MinVisible && resolution <= style.MaxVisible;
 
-    static double SymbolRadius(IEnumerable<IStyle> styles)
+    /// <summary>
+    /// Un des <paramref name="styles"/> dessinés au point <paramref name="anchor"/> touche-t-il
+    /// <paramref name="tap"/> ? Comme chez Mapsui, le décalage d'un symbole est mis à l'échelle avec
+    /// lui (SymbolScale) et le déplace (vers le haut pour un Y positif) ; le symbole, une épingle,
+    /// descend jusqu'à sa pointe sur le point. Un libellé se touche à une demi-hauteur de texte du point.
+    /// </summary>
+    static bool HitsPoint(IEnumerable<IStyle> styles, ScreenPosition anchor, ScreenPosition tap)
     {
-        double radius = 0;
         foreach (var style in styles)
         {
-            double r = style switch
+            var size = style is SymbolStyle ? Math.Max(SymbolStyle.DefaultWidth, SymbolStyle.DefaultHeight) : DefaultSymbolSize;
+            double radius = style switch
             {
-                SymbolStyle symbol => Math.Max(SymbolStyle.DefaultWidth, SymbolStyle.DefaultHeight) * symbol.SymbolScale / 2,
-                IPointStyle point => DefaultSymbolSize * point.SymbolScale / 2,
-                LabelStyle => DefaultSymbolSize / 2,
+                IPointStyle point => size * point.SymbolScale / 2,
+                LabelStyle label => (label.Font?.Size ?? DefaultSymbolSize) / 2,
                 _ => LineTolerance
             };
 
+            var centre = anchor;
             if (style is IPointStyle pointStyle)
             {
-                // Décalages : le symbole peut être dessiné à côté du point ; on l'inclut dans le rayon.
-                r += Length(pointStyle.Offset) + Length(pointStyle.SymbolOffset);
-                if (pointStyle.RelativeOffset is { } relative)
-                {
-                    r += Math.Sqrt(relative.X * relative.X + relative.Y * relative.Y) * DefaultSymbolSize * pointStyle.SymbolScale;
-                }
+                var x = (pointStyle.Offset?.X ?? 0) + (pointStyle.RelativeOffset?.X ?? 0) * size;
+                var y = (pointStyle.Offset?.Y ?? 0) + (pointStyle.RelativeOffset?.Y ?? 0) * size;
+                centre = new ScreenPosition(anchor.X + x * pointStyle.SymbolScale, anchor.Y - y * pointStyle.SymbolScale);
             }
 
-            radius = Math.Max(radius, r);
+            if (SegmentDistance(tap, anchor, centre) <= Math.Max(radius, LineTolerance))
+            {
+                return true;
+            }
         }
 
-        return Math.Max(radius, LineTolerance);
+        return false;
     }
 
-    static double Length(Offset offset) => offset is null ? 0 : Math.Sqrt(offset.X * offset.X + offset.Y * offset.Y);
+    /// <summary>Distance (px) de <paramref name="p"/> au segment [<paramref name="a"/>, <paramref name="b"/>].</summary>
+    static double SegmentDistance(ScreenPosition p, ScreenPosition a, ScreenPosition b)
+    {
+        double dx = b.X - a.X, dy = b.Y - a.Y, length2 = dx * dx + dy * dy;
+        var t = length2 == 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / length2, 0, 1);
+        return p.Distance(new ScreenPosition(a.X + t * dx, a.Y + t * dy));
+    }
 
     static double MaxSearchRadius(ILayer layer)
     {
@@ -227,7 +239,7 @@ public class MapControl : View
         {
             var screen = viewport.WorldToScreen(point.Point);
             distance = screen.Distance(screenPosition);
-            return distance <= SymbolRadius(styles);
+            return HitsPoint(styles, screen, screenPosition);
         }
 
         var extent = feature.Extent;
@@ -243,7 +255,7 @@ public class MapControl : View
             // Une géométrie réduite à un point se touche comme un point.
             var screen = viewport.WorldToScreen(extent.Centroid);
             distance = screen.Distance(screenPosition);
-            return distance <= SymbolRadius(styles);
+            return HitsPoint(styles, screen, screenPosition);
         }
 
         if (!extent.Grow(tolerance).Contains(worldPosition))

@@ -142,6 +142,7 @@ public class MapTests
         Assert.StartsWith("=== DetailStructureInListLite (popup) ===", screen);
         Assert.Contains("Propriétaire :\n" + Fac + "\nContenance :\n300\n", screen.Replace("\r", ""));
         var cached = Cached(host, PhotoUrl("salle", salle));
+        Assert.Contains("image " + cached, screen);
         Assert.Equal(cached, ShownPhoto(host));
         Assert.True(File.Exists(cached));
         Assert.Contains(Local<PhotoDestinationLite>(host), p => p.CheminVersDestination == cached);
@@ -167,6 +168,30 @@ public class MapTests
         Assert.Contains("Contenance :\n30\nType de salle :\nLaboratoire\n", screen);
         Assert.Equal(Path.Combine(host.Device.AppDataDirectory, "default.png"), ShownPhoto(host));
         Assert.False(File.Exists(Cached(host, PhotoUrl("salle", labo))));
+    }
+
+    [Fact]
+    public void ATapOpensThePlaceWhosePinIsDrawnThereAndTheNearestOfTwo()
+    {
+        using var host = TestApp.Start(() =>
+        {
+            TestApp.AddInfra(Fac, Lat, Lon);
+            TestApp.AddSurface("STADE", Lat - 60, Lon); // 60 m (≈ 6 px) au sud : les épingles se recouvrent
+        });
+        Update(host);
+        host.Run("yes");
+        string Tap(double lon, double lat)
+        {
+            var screen = host.Run($"maptap {lon} {lat}").Replace("\r", "").Split('\n');
+            if (screen[0].EndsWith("(popup) ===")) host.Run("back");
+            return screen[0] + "|" + screen[2];
+        }
+
+        Assert.Equal("=== DetailStructureInListLite (popup) ===|" + Fac, Tap(Lon, Lat));
+        Assert.Equal("=== DetailStructureInListLite (popup) ===|STADE", Tap(Lon, Lat - 60));
+        Assert.Equal("=== DetailStructureInListLite (popup) ===|" + Fac, Tap(Lon, Lat + 200)); // sur l'épingle (≈ 21 px)
+        Assert.StartsWith("=== PagePrincipale ===", Tap(Lon, Lat - 60 - 150));
+        Assert.StartsWith("=== PagePrincipale ===", Tap(Lon + 500, Lat));
     }
 
     /// <summary>The route drawn on the map (the last non-empty line layer), or null.</summary>

@@ -162,9 +162,8 @@ public class RequestTests
         host.Run("back");
 
         Assert.Contains("1 résultat(s)", host.Run("tap Demandes reçues"));
-        host.Run("tap Demande recue");
+        Assert.Contains("image " + photo, host.Run("tap Demande recue"));
         Assert.IsType<MenuTraitementDemandeAdminE>(host.CurrentPage);
-        Assert.Equal(photo, host.OnUi(() => ((UriImageSource)((ListeDemanReViewModel)host.CurrentPage.BindingContext).StructDeman).Uri.ToString()));
         host.Run("type 1 Salle disponible, bienvenue");
         Assert.Contains("Confirmation", host.Run("tap ACCEPTER"));
         Assert.Contains("Votre traitement a bien été enregistré.", host.Run("yes"));

@@ -235,6 +235,6 @@ public class StructureTests
         var detail = host.Run("select " + At(host, "BIBLIOTHEQUE"));
         Assert.IsType<DetailStructureInList>(((ContentPage)host.CurrentPage).Content);
         Assert.Contains("FACULTE DES SCIENCES\nContenance :\n80\nType de salle :\nBibliothèque", detail);
-        Assert.Equal(PhotoOf("salle", "BIBLIOTHEQUE"), host.OnUi(() => ((UriImageSource)vm.PathToImageDetail).Uri.ToString()));
+        Assert.Contains("image " + PhotoOf("salle", "BIBLIOTHEQUE"), detail);
     }
 }
