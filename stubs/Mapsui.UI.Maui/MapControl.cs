@@ -187,19 +187,14 @@ public class MapControl : View
     /// Un des <paramref name="styles"/> dessinés au point <paramref name="anchor"/> touche-t-il
     /// <paramref name="tap"/> ? Comme chez Mapsui, le décalage d'un symbole est mis à l'échelle avec
     /// lui (SymbolScale) et le déplace (vers le haut pour un Y positif) ; le symbole, une épingle,
-    /// descend jusqu'à sa pointe sur le point. Un libellé se touche à une demi-hauteur de texte du point.
+    /// descend jusqu'à sa pointe sur le point. Un libellé se touche à quelques pixels du point.
     /// </summary>
     static bool HitsPoint(IEnumerable<IStyle> styles, ScreenPosition anchor, ScreenPosition tap)
     {
         foreach (var style in styles)
         {
             var size = style is SymbolStyle ? Math.Max(SymbolStyle.DefaultWidth, SymbolStyle.DefaultHeight) : DefaultSymbolSize;
-            double radius = style switch
-            {
-                IPointStyle point => size * point.SymbolScale / 2,
-                LabelStyle label => (label.Font?.Size ?? DefaultSymbolSize) / 2,
-                _ => LineTolerance
-            };
+            var radius = style is IPointStyle point ? size * point.SymbolScale / 2 : LineTolerance;
 
             var centre = anchor;
             if (style is IPointStyle pointStyle)
