@@ -255,11 +255,11 @@ namespace GeoCampus.DBs
                     }
                 }
             }
-            catch (Exception E)
+            catch (Exception)
             {
-                // An error stops the remaining deletions silently; UpdateLocalDb still continues
-                // with its upserts.
-                ExceptionsHandler.LogException(E);
+                // An error stops the remaining deletions and is handed on, so UpdateLocalDb logs it
+                // and returns false.
+                throw;
             }
 
         }
