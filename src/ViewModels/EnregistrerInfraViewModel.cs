@@ -114,12 +114,12 @@ namespace GeoCampus.ViewModels
         }
 
         /// <summary>
-        /// Capacity must be a whole number. A value such as "12.5" contains a dot and is refused,
+        /// Capacity must be a whole number. A value such as "12.5", "12,5" or letters is refused,
         /// while "12" passes.
         /// </summary>
         private bool IsDouble(string value)
         {
-            return value.Contains('.');
+            return !int.TryParse(value, out _);
         }
 
         /// <summary>
@@ -129,6 +129,8 @@ namespace GeoCampus.ViewModels
         /// </summary>
         private bool CannotEnreOrModif()
         {
+            // Coordinates that do not read as numbers block saving like empty ones.
+            if (!double.TryParse(Latitude, out _) || !double.TryParse(Longitude, out _)) return true;
             if (SelectedTypeIndex == 0) // Infra
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) || string.IsNullOrEmpty(Latitude) ||
@@ -246,8 +248,8 @@ namespace GeoCampus.ViewModels
             else if (supabaseService.CheckInternet())
             {
                 bool verify = false;
-                // Both values are already known to be non-empty here. They are parsed only after
-                // validation has passed.
+                // Both values are already known to read as numbers here. They are parsed only
+                // after validation has passed.
                 double Lat = double.Parse(Latitude);
                 double Long = double.Parse(Longitude);
                 // The campus-area check runs before the confirmation prompt. Coordinates outside

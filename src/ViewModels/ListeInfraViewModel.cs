@@ -135,12 +135,11 @@ public partial class ListeInfraViewModel : BaseViewModel
 
         if (supaDataBase.CheckInternet())
         {
-            try
+            // The lambda is only queued on the main thread, so this method returns before any
+            // query runs; the try that catches a failed query therefore sits inside the lambda.
+            MainThread.BeginInvokeOnMainThread(async () =>
             {
-                // The lambda is only queued on the main thread, so this method returns before any
-                // query runs; exceptions thrown inside the lambda are not caught by the
-                // surrounding try and surface on the main thread instead.
-                MainThread.BeginInvokeOnMainThread(async () =>
+                try
                 {
                     IsBusy = true;
                     // Selection is turned off while results are replaced so a tap cannot pick an
@@ -184,19 +183,19 @@ public partial class ListeInfraViewModel : BaseViewModel
 
                     }
 
-                    // Structures is null until a first query succeeds, so this throws if the
-                    // switch matched no case on the first run.
+                    // Structures is null until a first query succeeds, so this throws, and the
+                    // catch reports it, if the switch matched no case on the first run.
                     NumberOfSearchResults = Structures.Count;
                     IsBusy = false;
                     SelectionMode = SelectionMode.Single;
-                });
-            }
-            catch (Exception)
-            {
-                IsBusy = false;
-                SelectionMode = SelectionMode.Single;
-                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
-            }
+                }
+                catch (Exception)
+                {
+                    IsBusy = false;
+                    SelectionMode = SelectionMode.Single;
+                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                }
+            });
         }
         else
         {
@@ -223,59 +222,76 @@ public partial class ListeInfraViewModel : BaseViewModel
                     // 4.
                     if (SelectedTypeIndex == -1)
                     {
-                        // As above, the try/catch does not cover awaits inside this queued lambda.
+                        // As above, the outer try/catch does not cover awaits inside this queued
+                        // lambda, so the lambda catches its own errors.
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
-                            IsBusy = true;
+                            try
+                            {
+                                IsBusy = true;
 
-                            var structuresList = await supaDataBase.GetStructures(Query);
-                            Structures = structuresList;
+                                var structuresList = await supaDataBase.GetStructures(Query);
+                                Structures = structuresList;
 
-                            NumberOfSearchResults = Structures.Count;
-                            IsBusy = false;
+                                NumberOfSearchResults = Structures.Count;
+                                IsBusy = false;
+                            }
+                            catch (Exception)
+                            {
+                                IsBusy = false;
+                                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                            }
                         });
                     }
                     else
                     {
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
-                            IsBusy = true;
-                            switch (SelectedTypeIndex)
+                            try
                             {
-                                case 0:
+                                IsBusy = true;
+                                switch (SelectedTypeIndex)
                                 {
-                                    var structures = await supaDataBase.GetInfras(Query);
-                                    Structures = structures;
-                                }
-                                break;
-                                case 1:
-                                {
-                                    var structures = await supaDataBase.GetSalles(Query);
-                                    Structures = structures;
-                                }
-                                break;
-                                case 2:
-                                {
-                                    var structures = await supaDataBase.GetSallesParti(Query);
-                                    Structures = structures;
-                                }
-                                break;
-                                case 3:
-                                {
-                                    var structures = await supaDataBase.GetSurfaces(Query);
-                                    Structures = structures;
-                                }
-                                break;
-                                case 4:
-                                {
-                                    var structures = await supaDataBase.GetStructures(Query);
-                                    Structures = structures;
-                                }
-                                break;
+                                    case 0:
+                                    {
+                                        var structures = await supaDataBase.GetInfras(Query);
+                                        Structures = structures;
+                                    }
+                                    break;
+                                    case 1:
+                                    {
+                                        var structures = await supaDataBase.GetSalles(Query);
+                                        Structures = structures;
+                                    }
+                                    break;
+                                    case 2:
+                                    {
+                                        var structures = await supaDataBase.GetSallesParti(Query);
+                                        Structures = structures;
+                                    }
+                                    break;
+                                    case 3:
+                                    {
+                                        var structures = await supaDataBase.GetSurfaces(Query);
+                                        Structures = structures;
+                                    }
+                                    break;
+                                    case 4:
+                                    {
+                                        var structures = await supaDataBase.GetStructures(Query);
+                                        Structures = structures;
+                                    }
+                                    break;
 
+                                }
+                                NumberOfSearchResults = Structures.Count;
+                                IsBusy = false;
                             }
-                            NumberOfSearchResults = Structures.Count;
-                            IsBusy = false;
+                            catch (Exception)
+                            {
+                                IsBusy = false;
+                                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                            }
                         });
 
                     }

@@ -177,13 +177,20 @@ namespace GeoCampus.ViewModels
                 {
                     // The search runs on the main thread so the bound collection and counters
                     // change on the UI thread; IsBusy is not set, so repeated taps can start
-                    // overlapping searches.
+                    // overlapping searches. A failed query only ends the search.
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
-                        IsSearching = true;
-                        Structures = await supa.GetStructures(Query);
-                        NumberOfSearchResults = Structures.Count;
-                        IsSearching = false;
+                        try
+                        {
+                            IsSearching = true;
+                            Structures = await supa.GetStructures(Query);
+                            NumberOfSearchResults = Structures.Count;
+                            IsSearching = false;
+                        }
+                        catch (Exception)
+                        {
+                            IsSearching = false;
+                        }
                     });                    
                 }
                 else
@@ -198,12 +205,12 @@ namespace GeoCampus.ViewModels
         }
 
         /// <summary>
-        /// A capacity counts as non-integer only if it contains '.'; other invalid text such as
-        /// "12,5" or letters passes this check and fails later in int.Parse.
+        /// A capacity counts as non-integer unless it reads as a whole number, so "12.5", "12,5"
+        /// or letters are refused before int.Parse.
         /// </summary>
         private bool IsDouble(string value)
         {
-            if(value.Contains('.'))
+            if(!int.TryParse(value, out _))
                 return true;
             return false;
         }
@@ -345,6 +352,9 @@ namespace GeoCampus.ViewModels
         /// </summary>
         private bool CannotEnreOrModif()
         {
+            // Coordinates that do not read as numbers block saving like missing ones.
+            if (!double.TryParse(Latitude, out _) || !double.TryParse(Longitude, out _))
+                return true;
             if (SelectedTypeIndex == 0)
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) 
@@ -414,8 +424,8 @@ namespace GeoCampus.ViewModels
         {
             var supa = new SupaDataBase(SupaClient);
             
-            // The casts assume SelectedStructInSearch matches the type index; changing the type
-            // picker after loading a structure makes the cast throw.
+            // The casts assume SelectedStructInSearch matches the type index; CommandModif refuses
+            // a type picker changed to another kind of structure before this runs.
             if(SelectedTypeIndex == 0)
             {
                 var tmp = (Infrastructure)SelectedStructInSearch;
@@ -505,7 +515,8 @@ namespace GeoCampus.ViewModels
                 var tmp = (Salle)SelectedStructInSearch;
 
                 return ((NomField == tmp.Nom) && (DescripField == tmp.Description) 
-                    && (Contenance == tmp.Contenance.ToString()) && (SelectedProprio == tmp.Proprio));
+                    && (Contenance == tmp.Contenance.ToString()) && (SelectedProprio == tmp.Proprio)
+                    && (tmp.Tag == "n/a"));
             }
             else if (SelectedTypeIndex == 2)
             {
@@ -528,6 +539,12 @@ namespace GeoCampus.ViewModels
             if (SelectedStructInSearch == null)
             {
                 await Shell.Current.DisplayAlert("Oubli ?", "Veuillez rechercher l'infrastructure à modifier.", "OK");
+            }
+            else if ((SelectedTypeIndex == 0 && SelectedStructInSearch is not Infrastructure)
+                || (SelectedTypeIndex is 1 or 2 && SelectedStructInSearch is not Salle)
+                || (SelectedTypeIndex == 3 && SelectedStructInSearch is not Surface))
+            {
+                await Shell.Current.DisplayAlert("Erreur", "Le type d'une structure ne peut être changé qu'entre salle et salle particulière.", "OK");
             }
             else
             {
@@ -565,9 +582,8 @@ namespace GeoCampus.ViewModels
                                 IsBusy = true;
                                 IsModifying = true;
 
-                                // double.Parse uses the current culture; with a comma-decimal
-                                // culture a value typed with '.' parses differently or throws, and
-                                // an exception here escapes an async void method.
+                                // double.Parse uses the current culture, as the check in
+                                // CannotEnreOrModif did, so both values read as numbers here.
                                 var latDouble = double.Parse(this.Latitude);
                                 var longDouble = double.Parse(this.Longitude);
 
@@ -757,6 +773,7 @@ namespace GeoCampus.ViewModels
                                         infraInSearch.Description = this.DescripField;
                                         infraInSearch.Proprio = this.SelectedProprio;
                                         infraInSearch.Contenance = int.Parse(this.Contenance);
+                                        infraInSearch.Tag = "n/a";
 
                                         didWell = await supaDB.UpdateSalle(infraInSearch);
                                     }

@@ -308,7 +308,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 else
                 {
                     // An empty path ends navigation here. The empty LineString returned is still
-                    // passed to UpdateRoute by the caller.
+                    // passed to UpdateRoute by the caller, which then draws nothing.
                     if (IsNavigating)
                         IsNavigating = false;
                     DisableNavigationMode();
@@ -477,6 +477,9 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
     private void UpdateRoute(NetTopologySuite.Geometries.LineString route)
     {
+        // A route that failed has already turned navigation off; nothing is drawn then.
+        if (!IsNavigating)
+            return;
         lineLayer = new MemoryLayer
         {
             Features = new IFeature[]
@@ -663,7 +666,9 @@ public partial class PagePrincipalViewModel : BaseViewModel
             // DisableNavigationMode detach this handler again.
             if (Compass.Default.IsSupported)
             {
-                // Register for reading changes, be sure to unsubscribe when finished
+                // Register for reading changes, be sure to unsubscribe when finished; a second
+                // call (the first fix after navigation started) does not register it twice.
+                Compass.Default.ReadingChanged -= Default_ReadingChanged;
                 Compass.Default.ReadingChanged += Default_ReadingChanged;
                 Compass.Default.Start(SensorSpeed.Default, true);
             }
@@ -741,14 +746,15 @@ public partial class PagePrincipalViewModel : BaseViewModel
                         ListenForSignificantChanges = false,
                         PauseLocationUpdatesAutomatically = false
                     });
+                    // Handlers are attached only once listening has started.
+                    CrossGeolocator.Current.PositionChanged += Current_PositionChanged;
+                    CrossGeolocator.Current.PositionError += Current_PositionError;
+                    IsShowingLocation = true;
                 }
                 catch (System.Exception e2)
                 {
                     ExceptionsHandler.LogException(e2);
                 }
-                CrossGeolocator.Current.PositionChanged += Current_PositionChanged;
-                CrossGeolocator.Current.PositionError += Current_PositionError;
-                IsShowingLocation = true;
             }
             else
             {
@@ -986,14 +992,21 @@ public partial class PagePrincipalViewModel : BaseViewModel
                 {
                     // The lookup runs on the main thread because it replaces Structures, which the
                     // UI binds to. Exceptions inside this lambda are not caught by the surrounding
-                    // try.
+                    // try, so the lambda catches its own.
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
-                        IsSearching = true;
-                        var structures = new GeoCampusLocalDB(SupaClient);
-                        Structures = await structures.GetStructures(Query);
-                        NumberOfSearchResults = Structures.Count;
-                        IsSearching = false;
+                        try
+                        {
+                            IsSearching = true;
+                            var structures = new GeoCampusLocalDB(SupaClient);
+                            Structures = await structures.GetStructures(Query);
+                            NumberOfSearchResults = Structures.Count;
+                            IsSearching = false;
+                        }
+                        catch (System.Exception)
+                        {
+                            IsSearching = false;
+                        }
                     });
                 }
                 else

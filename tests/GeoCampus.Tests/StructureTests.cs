@@ -89,7 +89,7 @@ public class StructureTests
     }
 
     [Fact]
-    public void RegisterRefusesMissingFieldsDottedCapacityOffMapOrOccupiedCoordinatesAndNonImages()
+    public void RegisterRefusesMissingFieldsNonWholeCapacityUnreadableOffMapOrOccupiedCoordinatesAndNonImages()
     {
         using var host = Open("enregistinfra.png", () => TestApp.AddInfra("FACULTE DES LETTRES", Lat, Lon));
         var desc = host.Targets.First(t => t.Element is Editor).Text;
@@ -102,7 +102,15 @@ public class StructureTests
         Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap ENREGISTRER"));
         host.Run("yes");
 
-        Fill(host, "12.5=12", "Latitude=900000");
+        Fill(host, "12.5=12,5");
+        Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap ENREGISTRER"));
+        host.Run("yes");
+
+        Fill(host, "12,5=12", "Latitude=828OO4");
+        Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap ENREGISTRER"));
+        host.Run("yes");
+
+        Fill(host, "828OO4=900000");
         Assert.Contains("Ces coordonnées n'appartiennent ni à la zone géographique", host.Run("tap ENREGISTRER"));
         host.Run("yes");
 
@@ -131,6 +139,7 @@ public class StructureTests
         {
             TestApp.AddInfra("FACULTE DES SCIENCES", Lat, Lon);
             id = TestApp.AddSalle("AMPHI 300", Lat + 100, Lon, "FACULTE DES SCIENCES", 300);
+            TestApp.AddSalle("BIBLIOTHEQUE", Lat + 200, Lon, "FACULTE DES SCIENCES", 80, "Bibliothèque");
         });
         var oldPhoto = PhotoOf("salle", "AMPHI 300");
         Fill(host, "SearchBar=amphi");
@@ -157,16 +166,45 @@ public class StructureTests
         var newPhoto = PhotoOf("salle", "AMPHI 400");
         Assert.False(File.Exists(StoredFile(oldPhoto)));
         Assert.Equal(File.ReadAllBytes(TestApp.RepoFile("src/Resources/Images/photosurface.jpg")), File.ReadAllBytes(StoredFile(newPhoto)));
+
+        // Une salle particulière redevient une salle ordinaire.
+        Fill(host, "SearchBar=biblio");
+        host.Run("tap " + At(host, "SearchBar"));
+        host.Run("select " + At(host, "BIBLIOTHEQUE"));
+        Fill(host, "Picker=1");
+        host.Run($"type {host.Targets.First(t => t.Element is Entry { Text: null or "" }).Number} 80");
+        host.Run("tap MODIFIER");
+        Assert.Contains("Cette Salle a bien été modifiée.", host.Run("yes"));
+        Assert.Equal(1, TestApp.Count("SELECT count(*) FROM salle WHERE nom = 'BIBLIOTHEQUE' AND contenance = 80 AND tag = 'n/a'"));
     }
 
     [Fact]
-    public void ModifyRefusesOffMapAndOccupiedPositions()
+    public void ModifyRefusesUnreadableCoordinatesNonWholeCapacityAnotherKindOffMapAndOccupiedPositions()
     {
         using var host = Open("modifinfra.png", () =>
         {
             TestApp.AddInfra("FACULTE DES SCIENCES", Lat, Lon, "M. LE DOYEN", "2001-09-15T00:00:00Z");
             TestApp.AddSurface("STADE", Lat + 300, Lon);
+            TestApp.AddSalle("AMPHI 300", Lat + 100, Lon, "FACULTE DES SCIENCES", 300);
         });
+        Fill(host, "SearchBar=amphi");
+        host.Run("tap " + At(host, "SearchBar"));
+        host.Run("select " + At(host, "AMPHI 300"));
+        Fill(host, "300=12,5");
+        Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap MODIFIER"));
+        host.Run("yes");
+
+        Fill(host, "SearchBar=faculte");
+        host.Run("tap " + At(host, "SearchBar"));
+        host.Run("select " + At(host, "FACULTE DES SCIENCES"));
+        Fill(host, "Latitude=828OO4");
+        Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap MODIFIER"));
+        host.Run("yes");
+        Fill(host, "Latitude=" + Lat, "Picker=3");
+        host.Run($"pick {host.Targets.Last(t => t.Kind == "picker").Number} 0");
+        Assert.Contains("Le type d'une structure ne peut être changé qu'entre salle et salle particulière.", host.Run("tap MODIFIER"));
+        host.Run("yes");
+
         foreach (var (lat, alert) in new[] { ("900000", "Ces coordonnées n'appartiennent ni à la zone géographique"), ((Lat + 300).ToString(), "Une structure se trouve déjà à ces coordonnées.") })
         {
             Fill(host, "SearchBar=faculte");
