@@ -52,7 +52,8 @@ namespace GeoCampus.ViewModels
                 Traitement traitementToCreate = new Traitement();
                 SalleGet Structure = await supa.GetSpecificSalle(DemandeInfos.IdStruct);
                 Compte DelegateOnTrait = await supa.GetAccount(DemandeInfos.IdCompte);
-                DateTime d = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, 0);
+                DateTime now = DateTime.Now;
+                DateTime d = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
                 traitementToCreate.DateDuTraitement = d.ToString();
                 if (Message != string.Empty)
                 {
@@ -79,9 +80,12 @@ namespace GeoCampus.ViewModels
                             LoadDeman();
                             break;
                         }
-                        else
+                        else if (!await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER", "ANNULER"))
                         {
-                            await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER");
+                            // The treatment stays saved: back to the list without the mail.
+                            await Shell.Current.GoToAsync("..");
+                            LoadDeman();
+                            break;
                         }
                     }
                 }
@@ -109,7 +113,8 @@ namespace GeoCampus.ViewModels
 
                 SalleGet Structure = await supa.GetSpecificSalle(DemandeInfos.IdStruct);
                 Compte DelegateOnTrait = await supa.GetAccount(DemandeInfos.IdCompte);
-                DateTime d = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, 0);
+                DateTime now = DateTime.Now;
+                DateTime d = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
                 traitementToCreate.DateDuTraitement = d.ToString();
                 if (Message != string.Empty)
                 {
@@ -136,9 +141,12 @@ namespace GeoCampus.ViewModels
                             LoadDeman();
                             break;
                         }
-                        else
+                        else if (!await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER", "ANNULER"))
                         {
-                            await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER");
+                            // The treatment stays saved: back to the list without the mail.
+                            await Shell.Current.GoToAsync("..");
+                            LoadDeman();
+                            break;
                         }
                     }
                     
@@ -178,8 +186,16 @@ namespace GeoCampus.ViewModels
         {
             await Task.Delay(500);
             IsBusy = true;
-            Demandes = await new SupaDataBase(SupaClient).GetDemandesToTrait();
-            NumberOfSearchResults = Demandes.Count;
+            try
+            {
+                Demandes = await new SupaDataBase(SupaClient).GetDemandesToTrait();
+                NumberOfSearchResults = Demandes.Count;
+            }
+            catch (Exception ex)
+            {
+                GeoCampus.Handlers.ExceptionsHandler.LogException(ex);
+                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors du chargement des demandes.", "OK");
+            }
             IsBusy = false;
         }
 

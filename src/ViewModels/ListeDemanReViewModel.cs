@@ -86,8 +86,7 @@ namespace GeoCampus.ViewModels
                 if (await supa.CreateTraitement(t))
                 {
                     // The record is saved before this loop, so a failed email is retried here
-                    // without writing a second Traitement; the only way out is a successful send,
-                    // as the alert offers no cancel button.
+                    // without writing a second Traitement; ANNULER leaves without the mail.
                     while (true)
                     {
                         if (await GestMail.SendMailToAdminE(DemandeInfos, c.EMail, t))
@@ -98,9 +97,13 @@ namespace GeoCampus.ViewModels
                             // disappears.
                             LoadDeman();
                             break;
-                        } else
+                        }
+                        else if (!await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER", "ANNULER"))
                         {
-                            await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER");
+                            // The treatment stays saved: back to the list without the mail.
+                            await Shell.Current.GoToAsync("..", true);
+                            LoadDeman();
+                            break;
                         }
                     }
 
@@ -153,9 +156,12 @@ namespace GeoCampus.ViewModels
                             LoadDeman();
                             break;
                         }
-                        else
+                        else if (!await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER", "ANNULER"))
                         {
-                            await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie d'une notification au demandeur.", "RENVOYER");
+                            // The treatment stays saved: back to the list without the mail.
+                            await Shell.Current.GoToAsync("..", true);
+                            LoadDeman();
+                            break;
                         }
                     }
 
@@ -202,9 +208,17 @@ namespace GeoCampus.ViewModels
             // new list are set.
             await Task.Delay(500);
             IsBusy = true;
-            Demandes = await new SupaDataBase(SupaClient).GetDemandesToTrait();
-            // The count is taken from the fresh list, so it always matches what is displayed.
-            NumberOfSearchResults = Demandes.Count;
+            try
+            {
+                Demandes = await new SupaDataBase(SupaClient).GetDemandesToTrait();
+                // The count is taken from the fresh list, so it always matches what is displayed.
+                NumberOfSearchResults = Demandes.Count;
+            }
+            catch (Exception ex)
+            {
+                GeoCampus.Handlers.ExceptionsHandler.LogException(ex);
+                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors du chargement des demandes.", "OK");
+            }
             IsBusy = false;
         }
 

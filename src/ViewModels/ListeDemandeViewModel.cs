@@ -46,8 +46,16 @@ namespace GeoCampus.ViewModels
         {
             await Task.Delay(500);
             IsBusy = true;
-            Demandes = await new SupaDataBase(SupaClient).GetDemandes(SeConnecterViewModel.ConnectedAccount.IdCompte);
-            NumberOfSearchResults = Demandes.Count;
+            try
+            {
+                Demandes = await new SupaDataBase(SupaClient).GetDemandes(SeConnecterViewModel.ConnectedAccount.IdCompte);
+                NumberOfSearchResults = Demandes.Count;
+            }
+            catch (Exception ex)
+            {
+                ExceptionsHandler.LogException(ex);
+                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors du chargement des demandes.", "OK");
+            }
             IsBusy = false;
         }
 
@@ -63,10 +71,10 @@ namespace GeoCampus.ViewModels
                 SupaDataBase supa = new SupaDataBase(SupaClient);
                 Demande DemandeSelected = (Demande)SelectedDemanInSearch;
                 DemandeInfos = DemandeSelected;
-                int verdict = await supa.CheckIfAcceptedOrRefused(DemandeSelected);
-                Verdict = verdict;
                 try
                 {
+                    int verdict = await supa.CheckIfAcceptedOrRefused(DemandeSelected);
+                    Verdict = verdict;
                     Detail = new DetailDemande(this);
                     IsBusy = false;
                     await Shell.Current.ShowPopupAsync(Detail);

@@ -51,11 +51,19 @@ namespace GeoCampus.ViewModels
         {
             await Task.Delay(500);
             IsBusy = true;
-            //Lire la liste des traitements realisés par l'utilisateur
-           Traitements = await new SupaDataBase(SupaClient).GetTraitement(SeConnecterViewModel.ConnectedAccount.IdCompte);
-            // The count shown on screen is taken from the list that was just loaded, so the two
-            // always match after a load.
-            NumberOfSearchResults = Traitements.Count;
+            try
+            {
+                //Lire la liste des traitements realisés par l'utilisateur
+                Traitements = await new SupaDataBase(SupaClient).GetTraitement(SeConnecterViewModel.ConnectedAccount.IdCompte);
+                // The count shown on screen is taken from the list that was just loaded, so the two
+                // always match after a load.
+                NumberOfSearchResults = Traitements.Count;
+            }
+            catch (Exception ex)
+            {
+                ExceptionsHandler.LogException(ex);
+                await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors du chargement des traitements.", "OK");
+            }
             IsBusy = false;
         }
 

@@ -202,8 +202,8 @@ namespace GeoCampus.ViewModels
                                 if (await supa.CreateDemande(demande))
                                 {
                                     // Once the request is saved, the e-mail is retried each time
-                                    // the user taps RENVOYER. The loop exits only when sending
-                                    // succeeds, because the dialog offers no way to cancel.
+                                    // the user taps RENVOYER. The loop exits when sending
+                                    // succeeds or the user taps ANNULER; the request stays saved.
                                     while (true)
                                     {
                                         if (await GestMail.SendMail(demande, receverC.EMail))
@@ -211,7 +211,8 @@ namespace GeoCampus.ViewModels
                                             await Shell.Current.DisplayAlert("Succès", "Votre demande a bien été envoyée.", "OK");
                                             break;
                                         }
-                                        await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie de la demande.", "RENVOYER");
+                                        if (!await Shell.Current.DisplayAlert("Erreur mail", "Une erreur s'est produite lors de l'envoie de la demande.", "RENVOYER", "ANNULER"))
+                                            break;
                                     }
                                 }
                                 else
@@ -274,37 +275,36 @@ namespace GeoCampus.ViewModels
             SupaDataBase supa = new(SupaClient);
             if (supa.CheckInternet())
             {
-                try
+                // The fetch and the assignment to Structures run inside a main-thread callback, so
+                // the bound collection is replaced on the UI thread. The callback catches its own
+                // errors, since a catch around the scheduling would not see them.
+                MainThread.BeginInvokeOnMainThread(async () =>
                 {
-                    // The fetch and the assignment to Structures run inside a main-thread
-                    // callback, so the bound collection is replaced on the UI thread. Exceptions
-                    // thrown inside that callback are not caught by the surrounding catch, which
-                    // only covers scheduling.
-                    MainThread.BeginInvokeOnMainThread(async () =>
-                   {
-                       IsBusy = true;
-                       // The indexes follow the order of TypesInfra: 0 for schools and faculties,
-                       // 1 for rooms, 2 for special rooms, 3 for surfaces, and 4 for all.
-                       switch (SelectedTypeIndex)
-                       {
-                           case 0: Structures = await supa.GetInfras(); break;
-                           case 1: Structures = await supa.GetSalles(); break;
-                           case 2: Structures = await supa.GetSallesParti(); break;
-                           case 3: Structures = await supa.GetSurfaces(); break;
-                           case 4: Structures = await supa.GetStructures(); break;
-                           default: break;
-                       }
-                       // With an index of -1 the switch assigns nothing, so Structures must
-                       // already be set or this line throws.
-                       NumberOfSearchResults = Structures.Count;
-                       IsBusy = false;
-                   });
-                }
-                catch (Exception)
-                {
-                    IsBusy = false;
-                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
-                }
+                    try
+                    {
+                        IsBusy = true;
+                        // The indexes follow the order of TypesInfra: 0 for schools and faculties,
+                        // 1 for rooms, 2 for special rooms, 3 for surfaces, and 4 for all.
+                        switch (SelectedTypeIndex)
+                        {
+                            case 0: Structures = await supa.GetInfras(); break;
+                            case 1: Structures = await supa.GetSalles(); break;
+                            case 2: Structures = await supa.GetSallesParti(); break;
+                            case 3: Structures = await supa.GetSurfaces(); break;
+                            case 4: Structures = await supa.GetStructures(); break;
+                            default: break;
+                        }
+                        // With an index of -1 the switch assigns nothing, so Structures must
+                        // already be set or this line throws into the catch below.
+                        NumberOfSearchResults = Structures.Count;
+                        IsBusy = false;
+                    }
+                    catch (Exception)
+                    {
+                        IsBusy = false;
+                        await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                    }
+                });
             }
             else
                 await Shell.Current.DisplayAlert("Internet ?", "Vous semblez être hors ligne, veuillez vérifier votre connexion (Données mobiles ou Wifi ?).", "OK");
@@ -325,30 +325,47 @@ namespace GeoCampus.ViewModels
                         // the same as choosing "(Toutes)".
                         if (SelectedTypeIndex == -1)
                         {
+                            // The callback catches its own errors; the try around it does not.
                             MainThread.BeginInvokeOnMainThread(async () =>
                             {
-                                IsBusy = true;
-                                Structures = await supa.GetStructures(Query);
-                                NumberOfSearchResults = Structures.Count;
-                                IsBusy = false;
+                                try
+                                {
+                                    IsBusy = true;
+                                    Structures = await supa.GetStructures(Query);
+                                    NumberOfSearchResults = Structures.Count;
+                                    IsBusy = false;
+                                }
+                                catch (Exception)
+                                {
+                                    IsBusy = false;
+                                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                                }
                             });
                         }
                         else
                         {
                             MainThread.BeginInvokeOnMainThread(async () =>
                             {
-                                IsBusy = true;
-                                switch (SelectedTypeIndex)
+                                try
                                 {
-                                    case 0: Structures = await supa.GetInfras(Query); break;
-                                    case 1: Structures = await supa.GetSalles(Query); break;
-                                    case 2: Structures = await supa.GetSallesParti(Query); break;
-                                    case 3: Structures = await supa.GetSurfaces(Query); break;
-                                    case 4: Structures = await supa.GetStructures(Query); break;
-                                    default: break;
+                                    IsBusy = true;
+                                    switch (SelectedTypeIndex)
+                                    {
+                                        case 0: Structures = await supa.GetInfras(Query); break;
+                                        case 1: Structures = await supa.GetSalles(Query); break;
+                                        case 2: Structures = await supa.GetSallesParti(Query); break;
+                                        case 3: Structures = await supa.GetSurfaces(Query); break;
+                                        case 4: Structures = await supa.GetStructures(Query); break;
+                                        default: break;
+                                    }
+                                    NumberOfSearchResults = Structures.Count;
+                                    IsBusy = false;
                                 }
-                                NumberOfSearchResults = Structures.Count;
-                                IsBusy = false;
+                                catch (Exception)
+                                {
+                                    IsBusy = false;
+                                    await Shell.Current.DisplayAlert("Erreur", "Une erreur s'est produite lors de votre recherche.", "OK");
+                                }
                             });
                         }
                     }

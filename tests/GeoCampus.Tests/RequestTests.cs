@@ -43,6 +43,15 @@ public class RequestTests
     private static string TreatmentRow(int idDemande) => (string)TestApp.Exec(
         "SELECT verdict || '|' || idcompte || '|' || messagedereponse || '|' || objet FROM traitement WHERE iddemande = $1", idDemande);
 
+    // L'action se fait avec un serveur de mail injoignable (rien n'écoute sur le port 1).
+    private static string MailDown(AppHost host, string cmd)
+    {
+        var port = Environment.GetEnvironmentVariable("GEOCAMPUS_SMTP_PORT");
+        Environment.SetEnvironmentVariable("GEOCAMPUS_SMTP_PORT", "1");
+        try { return host.Run(cmd); }
+        finally { Environment.SetEnvironmentVariable("GEOCAMPUS_SMTP_PORT", port); }
+    }
+
     // Le corps d'un mail du puits (base64 quand il n'est pas en ASCII).
     private static string Body(string eml)
     {
@@ -59,6 +68,7 @@ public class RequestTests
         using var host = TestApp.Start(() =>
         {
             salle = TestApp.AddSalle("SALLE BETA 1", TestApp.CentreLat, TestApp.CentreLon, "ECOLE BETA");
+            TestApp.AddSalle("SALLE BETA 2", TestApp.CentreLat, TestApp.CentreLon, "ECOLE BETA");
             alpha = TestApp.AddAccount(AlphaMail, Pass, "ECOLE ALPHA");
             TestApp.AddAccount(BetaMail, Pass, "ECOLE BETA");
         });
@@ -81,6 +91,19 @@ public class RequestTests
         var mail = Body(Assert.Single(TestApp.MailsTo(BetaMail)));
         Assert.Contains($"Période demandée : du {Day.AddHours(10)} au {Day.AddHours(12)}", mail);
         Assert.Contains("par : ECOLE ALPHA", mail);
+
+        // Serveur de mail injoignable : RENVOYER réessaie, ANNULER laisse la demande enregistrée.
+        host.Run("back");
+        host.Run("tap SALLE BETA 2");
+        host.Run("tap SOLLICITER");
+        Period(host, 10, 12);
+        host.Run("tap ENVOYER");
+        Assert.Contains("Erreur mail", MailDown(host, "yes"));
+        Assert.Contains("Erreur mail", MailDown(host, "yes"));
+        Assert.DoesNotContain("=== alert ===", host.Run("no"));
+        Assert.IsType<MenuEnvoieDemande>(host.CurrentPage);
+        Assert.Equal(2, TestApp.Count("SELECT count(*) FROM demande"));
+        Assert.Single(TestApp.MailsTo(BetaMail));
     }
 
     [Fact]
@@ -144,6 +167,7 @@ public class RequestTests
             var alpha = TestApp.AddAccount(AlphaMail, Pass, "ECOLE ALPHA");
             var beta = TestApp.AddAccount(BetaMail, Pass, "ECOLE BETA");
             recue = AddDemande(alpha, "ECOLE ALPHA", salle, "ECOLE BETA", "Demande recue", 10, 12);
+            AddDemande(alpha, "ECOLE ALPHA", salle, "ECOLE BETA", "Seconde demande", 14, 16);
             AddDemande(beta, "ECOLE BETA", amphi, "RECTORAT", "Envoyee attente", 8, 9);
             AddTraitement(AddDemande(beta, "ECOLE BETA", amphi, "RECTORAT", "Envoyee refusee", 9, 10), false, AdminUId, "Envoyee refusee");
             AddTraitement(AddDemande(beta, "ECOLE BETA", amphi, "RECTORAT", "Envoyee acceptee", 10, 11), true, AdminUId, "Envoyee acceptee");
@@ -161,14 +185,22 @@ public class RequestTests
         }
         host.Run("back");
 
-        Assert.Contains("1 résultat(s)", host.Run("tap Demandes reçues"));
+        Assert.Contains("2 résultat(s)", host.Run("tap Demandes reçues"));
         Assert.Contains("image " + photo, host.Run("tap Demande recue"));
         Assert.IsType<MenuTraitementDemandeAdminE>(host.CurrentPage);
         host.Run("type 1 Salle disponible, bienvenue");
         Assert.Contains("Confirmation", host.Run("tap ACCEPTER"));
         Assert.Contains("Votre traitement a bien été enregistré.", host.Run("yes"));
-        Assert.Contains("0 résultat(s)", host.Run("yes"));
+        Assert.Contains("1 résultat(s)", host.Run("yes"));
         Assert.IsType<ListeDemanRecu>(host.CurrentPage);
+
+        // Refus avec un serveur de mail injoignable : ANNULER revient à la liste, le refus reste.
+        host.Run("tap Seconde demande");
+        host.Run("tap REFUSER");
+        Assert.Contains("Erreur mail", MailDown(host, "yes"));
+        Assert.Contains("0 résultat(s)", host.Run("no"));
+        Assert.IsType<ListeDemanRecu>(host.CurrentPage);
+        Assert.Equal(2, TestApp.Count("SELECT count(*) FROM traitement WHERE NOT verdict"));
 
         var beta = TestApp.Exec("SELECT idcompte FROM compte WHERE email = $1", BetaMail);
         Assert.Equal($"true|{beta}|Salle disponible, bienvenue|Réponse : 'Demande recue'", TreatmentRow(recue));
@@ -179,7 +211,7 @@ public class RequestTests
 
         host.Run("back");
         var traitements = host.Run("tap Traitements");
-        Assert.Contains("1 résultat(s)", traitements);
+        Assert.Contains("2 résultat(s)", traitements);
         Assert.Contains("ACCEPTÉE", host.Run("tap Réponse : 'Demande recue'"));
     }
 
@@ -195,18 +227,27 @@ public class RequestTests
             TestApp.AddAccount(BetaMail, Pass, "ECOLE BETA");
             demande = AddDemande(alpha, "ECOLE ALPHA", amphi, "RECTORAT", "Pour le rectorat", 10, 12);
             AddDemande(alpha, "ECOLE ALPHA", salle, "ECOLE BETA", "Pour beta", 10, 12);
+            AddDemande(alpha, "ECOLE ALPHA", amphi, "RECTORAT", "Seconde demande", 14, 16);
         });
         TestApp.LogIn(host, TestApp.AdminUMail, TestApp.AdminUPass);
 
         var liste = host.Run("tap gestdeman.png");
-        Assert.Contains("1 résultat(s)", liste);
+        Assert.Contains("2 résultat(s)", liste);
         Assert.DoesNotContain("Pour beta", liste);
         host.Run("tap Pour le rectorat");
         Assert.IsType<MenuTraitementDemande>(host.CurrentPage);
         Assert.Contains("Confirmation", host.Run("tap REFUSER"));
         Assert.Contains("Votre traitement a bien été enregistré.", host.Run("yes"));
-        Assert.Contains("0 résultat(s)", host.Run("yes"));
+        Assert.Contains("1 résultat(s)", host.Run("yes"));
         Assert.IsType<GestDeman>(host.CurrentPage);
+
+        // Acceptation avec un serveur de mail injoignable : ANNULER revient à la liste.
+        host.Run("tap Seconde demande");
+        host.Run("tap ACCEPTER");
+        Assert.Contains("Erreur mail", MailDown(host, "yes"));
+        Assert.Contains("0 résultat(s)", host.Run("no"));
+        Assert.IsType<GestDeman>(host.CurrentPage);
+        Assert.Equal(1, TestApp.Count("SELECT count(*) FROM traitement WHERE verdict"));
 
         Assert.Equal($"false|{AdminUId}|Votre demande de sollicitation de la structure AMPHI vient d'être refusée.|Réponse : 'Pour le rectorat'", TreatmentRow(demande));
         var mail = Body(Assert.Single(TestApp.MailsTo(AlphaMail)));
