@@ -28,6 +28,14 @@ public class StructureTests
         host.QuietPeriod = quiet;
     }
 
+    /// <summary>Searches the modify page for the text and selects the structure of this name; returns the filled form.</summary>
+    private static string Select(AppHost host, string query, string nom)
+    {
+        Fill(host, "SearchBar=" + query);
+        host.Run("tap " + At(host, "SearchBar"));
+        return host.Run("select " + At(host, nom));
+    }
+
     private static AppHost Open(string page, Action arrange = null)
     {
         var host = TestApp.Start(arrange);
@@ -142,9 +150,7 @@ public class StructureTests
             TestApp.AddSalle("BIBLIOTHEQUE", Lat + 200, Lon, "FACULTE DES SCIENCES", 80, "Bibliothèque");
         });
         var oldPhoto = PhotoOf("salle", "AMPHI 300");
-        Fill(host, "SearchBar=amphi");
-        host.Run("tap " + At(host, "SearchBar"));
-        var form = host.Run("select " + At(host, "AMPHI 300"));
+        var form = Select(host, "amphi", "AMPHI 300");
         Assert.Contains("Salle (1)*", form);
         Assert.Contains("FACULTE DES SCIENCES (0)*", form);
         Assert.Contains("\"Latitude\": " + (Lat + 100), form);
@@ -168,9 +174,7 @@ public class StructureTests
         Assert.Equal(File.ReadAllBytes(TestApp.RepoFile("src/Resources/Images/photosurface.jpg")), File.ReadAllBytes(StoredFile(newPhoto)));
 
         // Une salle particulière redevient une salle ordinaire.
-        Fill(host, "SearchBar=biblio");
-        host.Run("tap " + At(host, "SearchBar"));
-        host.Run("select " + At(host, "BIBLIOTHEQUE"));
+        Select(host, "biblio", "BIBLIOTHEQUE");
         Fill(host, "Picker=1");
         host.Run($"type {host.Targets.First(t => t.Element is Entry { Text: null or "" }).Number} 80");
         host.Run("tap MODIFIER");
@@ -187,16 +191,12 @@ public class StructureTests
             TestApp.AddSurface("STADE", Lat + 300, Lon);
             TestApp.AddSalle("AMPHI 300", Lat + 100, Lon, "FACULTE DES SCIENCES", 300);
         });
-        Fill(host, "SearchBar=amphi");
-        host.Run("tap " + At(host, "SearchBar"));
-        host.Run("select " + At(host, "AMPHI 300"));
+        Select(host, "amphi", "AMPHI 300");
         Fill(host, "300=12,5");
         Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap MODIFIER"));
         host.Run("yes");
 
-        Fill(host, "SearchBar=faculte");
-        host.Run("tap " + At(host, "SearchBar"));
-        host.Run("select " + At(host, "FACULTE DES SCIENCES"));
+        Select(host, "faculte", "FACULTE DES SCIENCES");
         Fill(host, "Latitude=828OO4");
         Assert.Contains("Veuillez remplir tous les champs demandés.", host.Run("tap MODIFIER"));
         host.Run("yes");
@@ -207,9 +207,7 @@ public class StructureTests
 
         foreach (var (lat, alert) in new[] { ("900000", "Ces coordonnées n'appartiennent ni à la zone géographique"), ((Lat + 300).ToString(), "Une structure se trouve déjà à ces coordonnées.") })
         {
-            Fill(host, "SearchBar=faculte");
-            host.Run("tap " + At(host, "SearchBar"));
-            var form = host.Run("select " + At(host, "FACULTE DES SCIENCES"));
+            var form = Select(host, "faculte", "FACULTE DES SCIENCES");
             Assert.Contains("date: 2001-09-15", form);
             Assert.Contains("M. LE DOYEN", form);
             Fill(host, "Latitude=" + lat);
@@ -226,9 +224,7 @@ public class StructureTests
         using var host = Open("modifinfra.png", () => TestApp.AddSurface("STADE", Lat, Lon, 4));
         var photo = PhotoOf("surface", "STADE");
         Assert.True(File.Exists(StoredFile(photo)));
-        Fill(host, "SearchBar=stade");
-        host.Run("tap " + At(host, "SearchBar"));
-        Assert.Contains("Terrain de basketball (3)*", host.Run("select " + At(host, "STADE")));
+        Assert.Contains("Terrain de basketball (3)*", Select(host, "stade", "STADE"));
 
         Assert.Contains("Êtes-vous sûr de vouloir supprimer cette Surface ?", host.Run("tap SUPPRIMER"));
         Assert.Contains("Cette Surface a bien été supprimée.", host.Run("yes"));
