@@ -5,7 +5,7 @@ namespace GeoCampus.Views
 {
     public partial class EnregistrerInfra : ContentPage
     {
-        // Nom de la page, posé par InitializeComponent (EnregistrerInfra.2).
+        // Nom de la page, posé par InitializeComponent (EnregistrerInfra.InitializeComponent.cs).
         private EnregistrerInfra EnreInfra;
 
         /// <summary>
