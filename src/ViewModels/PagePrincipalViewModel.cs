@@ -40,12 +40,12 @@ using GeoCampus.Views;
 using System.Threading.Tasks;
 using Ping = System.Net.NetworkInformation.Ping;
 using Microsoft.IdentityModel.Tokens;
-using GeolocatorPlugin;
-using GeolocatorPlugin.Abstractions;
+using Plugin.Geolocator;
+using Plugin.Geolocator.Abstractions;
 using GeoCampus.Services;
 using SQLite;
 using Map = Mapsui.Map;
-using Position = GeolocatorPlugin.Abstractions.Position;
+using Position = Plugin.Geolocator.Abstractions.Position;
 
 namespace GeoCampus.ViewModels;
 

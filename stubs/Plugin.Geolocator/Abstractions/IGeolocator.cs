@@ -1,5 +1,5 @@
-// Stand-in for GeolocatorPlugin.Abstractions.IGeolocator: the listening part of the geolocator.
-namespace GeolocatorPlugin.Abstractions;
+// Stand-in for Plugin.Geolocator.Abstractions.IGeolocator: the listening part of the geolocator.
+namespace Plugin.Geolocator.Abstractions;
 
 public interface IGeolocator
 {

@@ -1,5 +1,5 @@
-// Stand-in for GeolocatorPlugin.Abstractions event arguments and errors.
-namespace GeolocatorPlugin.Abstractions;
+// Stand-in for Plugin.Geolocator.Abstractions event arguments and errors.
+namespace Plugin.Geolocator.Abstractions;
 
 public class PositionEventArgs : EventArgs
 {

@@ -1,5 +1,5 @@
-// Stand-in for GeolocatorPlugin.Abstractions.ListenerSettings and ActivityType: listening options.
-namespace GeolocatorPlugin.Abstractions;
+// Stand-in for Plugin.Geolocator.Abstractions.ListenerSettings and ActivityType: listening options.
+namespace Plugin.Geolocator.Abstractions;
 
 public enum ActivityType
 {

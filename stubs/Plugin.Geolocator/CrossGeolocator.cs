@@ -1,7 +1,7 @@
-// Stand-in for GeolocatorPlugin.CrossGeolocator: the geolocator of the device (MAUI Essentials' Geolocation.Default).
-using GeolocatorPlugin.Abstractions;
+// Stand-in for Plugin.Geolocator.CrossGeolocator: the geolocator of the device (MAUI Essentials' Geolocation.Default).
+using Plugin.Geolocator.Abstractions;
 
-namespace GeolocatorPlugin;
+namespace Plugin.Geolocator;
 
 public static class CrossGeolocator
 {

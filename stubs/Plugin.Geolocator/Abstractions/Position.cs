@@ -1,5 +1,5 @@
-// Stand-in for GeolocatorPlugin.Abstractions.Position: one position fix (degrees, metres).
-namespace GeolocatorPlugin.Abstractions;
+// Stand-in for Plugin.Geolocator.Abstractions.Position: one position fix (degrees, metres).
+namespace Plugin.Geolocator.Abstractions;
 
 public class Position
 {
