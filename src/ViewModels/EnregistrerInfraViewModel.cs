@@ -117,7 +117,7 @@ namespace GeoCampus.ViewModels
         /// Capacity must be a whole number. A value such as "12.5", "12,5" or letters is refused,
         /// while "12" passes.
         /// </summary>
-        private bool IsDouble(string value)
+        private bool IsNotWholeNumber(string value)
         {
             return !int.TryParse(value, out _);
         }
@@ -139,12 +139,12 @@ namespace GeoCampus.ViewModels
             else if (SelectedTypeIndex == 1) // Salle
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) || string.IsNullOrEmpty(Latitude) ||
-                             string.IsNullOrEmpty(Longitude) || string.IsNullOrEmpty(Contenance) || IsDouble(Contenance) || SelectedProprioIndex == -1;
+                             string.IsNullOrEmpty(Longitude) || string.IsNullOrEmpty(Contenance) || IsNotWholeNumber(Contenance) || SelectedProprioIndex == -1;
             }
             else if (SelectedTypeIndex == 2) // Salle particulière
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) || string.IsNullOrEmpty(Latitude) ||
-                             string.IsNullOrEmpty(Longitude) || string.IsNullOrEmpty(Contenance2) || IsDouble(Contenance2) || SelectedProprioIndex == -1 || SelectedTypeSalleIndex == -1;
+                             string.IsNullOrEmpty(Longitude) || string.IsNullOrEmpty(Contenance2) || IsNotWholeNumber(Contenance2) || SelectedProprioIndex == -1 || SelectedTypeSalleIndex == -1;
             }
             else if (SelectedTypeIndex == 3) // Surface
             {
@@ -320,11 +320,11 @@ namespace GeoCampus.ViewModels
                                 IsBusy = true;
                                 if (!await supabaseService.CheckPosExist(Lat, Long))
                                 {
-                                    Surface salleInfra = GetSurfaceInfos();
+                                    Surface surfaceInfra = GetSurfaceInfos();
                                     // A surface is saved with the index of the selected surface
                                     // type rather than its name. The index therefore has to match
                                     // the order returned by GetTypeSurface.
-                                    verify = await supabaseService.CreateSurface(salleInfra, PathToImage, SelectedSurfaceIndex, Lat, Long);
+                                    verify = await supabaseService.CreateSurface(surfaceInfra, PathToImage, SelectedSurfaceIndex, Lat, Long);
                                 }
                                 else
                                 {

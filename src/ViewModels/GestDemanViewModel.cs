@@ -51,7 +51,7 @@ namespace GeoCampus.ViewModels
                 SupaDataBase supa = new SupaDataBase(SupaClient);
                 Traitement traitementToCreate = new Traitement();
                 SalleGet Structure = await supa.GetSpecificSalle(DemandeInfos.IdStruct);
-                Compte DelegateOnTrait = await supa.GetAccount(DemandeInfos.IdCompte);
+                Compte Demandeur = await supa.GetAccount(DemandeInfos.IdCompte);
                 DateTime now = DateTime.Now;
                 DateTime d = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
                 traitementToCreate.DateDuTraitement = d.ToString();
@@ -73,7 +73,7 @@ namespace GeoCampus.ViewModels
                 {
                     while (true)
                     {
-                        if(await GestMail.SendMailToAdminE(DemandeInfos, DelegateOnTrait.EMail, traitementToCreate))
+                        if(await GestMail.SendMailToAdminE(DemandeInfos, Demandeur.EMail, traitementToCreate))
                         {
                             await Shell.Current.DisplayAlert("Succès", "Votre traitement a bien été enregistré.", "OK");
                             await Shell.Current.GoToAsync("..");
@@ -112,7 +112,7 @@ namespace GeoCampus.ViewModels
                 Traitement traitementToCreate = new Traitement();
 
                 SalleGet Structure = await supa.GetSpecificSalle(DemandeInfos.IdStruct);
-                Compte DelegateOnTrait = await supa.GetAccount(DemandeInfos.IdCompte);
+                Compte Demandeur = await supa.GetAccount(DemandeInfos.IdCompte);
                 DateTime now = DateTime.Now;
                 DateTime d = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
                 traitementToCreate.DateDuTraitement = d.ToString();
@@ -134,7 +134,7 @@ namespace GeoCampus.ViewModels
                 {
                     while (true)
                     {
-                        if (await GestMail.SendMailToAdminE(DemandeInfos, DelegateOnTrait.EMail, traitementToCreate))
+                        if (await GestMail.SendMailToAdminE(DemandeInfos, Demandeur.EMail, traitementToCreate))
                         { 
                             await Shell.Current.DisplayAlert("Succès", "Votre traitement a bien été enregistré.", "OK");
                             await Shell.Current.GoToAsync("..");

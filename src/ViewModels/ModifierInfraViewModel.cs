@@ -208,7 +208,7 @@ namespace GeoCampus.ViewModels
         /// A capacity counts as non-integer unless it reads as a whole number, so "12.5", "12,5"
         /// or letters are refused before int.Parse.
         /// </summary>
-        private bool IsDouble(string value)
+        private bool IsNotWholeNumber(string value)
         {
             if(!int.TryParse(value, out _))
                 return true;
@@ -250,8 +250,6 @@ namespace GeoCampus.ViewModels
             IsBusy = true;
             var supa = new SupaDataBase(SupaClient);
 
-            // Surface and Salle are tested before Infrastructure; if they derive from
-            // Infrastructure this order is needed so they are not caught by the last branch.
             if (SelectedStructInSearch is Surface)
             {
                 var structInSearch = (Surface)SelectedStructInSearch;
@@ -365,13 +363,13 @@ namespace GeoCampus.ViewModels
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) 
                     || string.IsNullOrEmpty(Latitude) || string.IsNullOrEmpty(Longitude) 
-                    || string.IsNullOrEmpty(Contenance) || IsDouble(Contenance) || (SelectedProprioIndex == -1);
+                    || string.IsNullOrEmpty(Contenance) || IsNotWholeNumber(Contenance) || (SelectedProprioIndex == -1);
             }
             else if (SelectedTypeIndex == 2)
             {
                 return string.IsNullOrEmpty(NomField) || string.IsNullOrEmpty(DescripField) 
                     || string.IsNullOrEmpty(Latitude) || string.IsNullOrEmpty(Longitude) 
-                    || string.IsNullOrEmpty(Contenance2) || IsDouble(Contenance2) 
+                    || string.IsNullOrEmpty(Contenance2) || IsNotWholeNumber(Contenance2) 
                     || (SelectedProprioIndex == -1) || (SelectedTypeSalleIndex == -1);
             }
             else if (SelectedTypeIndex == 3)
@@ -575,8 +573,8 @@ namespace GeoCampus.ViewModels
                             IsBusy = false;
                             IsModifying = false;
                             bool didWell = false;
-                            bool didWell1 = false;
-                            bool didWell2 = false;
+                            bool didWellPosition = false;
+                            bool didWellPhoto = false;
                             if (await Shell.Current.DisplayAlert("Confirmation", $"Êtes-vous sûr de vouloir modifier cette {SelectedType} ?", "Oui", "Non"))
                             {
                                 IsBusy = true;
@@ -605,7 +603,7 @@ namespace GeoCampus.ViewModels
                                                 var tmpPos = await supaDB.GetPositionGeo(infraInSearch.IdPositionGeo);
                                                 tmpPos.Latitude = latDouble;
                                                 tmpPos.Longitude = longDouble;
-                                                didWell1 = await supaDB.UpdatePositionGeo(tmpPos);
+                                                didWellPosition = await supaDB.UpdatePositionGeo(tmpPos);
                                             }
                                             else if (SelectedTypeIndex == 1)
                                             {
@@ -613,7 +611,7 @@ namespace GeoCampus.ViewModels
                                                 var tmpPos = await supaDB.GetPositionGeo(infraInSearch.IdPositionGeo);
                                                 tmpPos.Latitude = latDouble;
                                                 tmpPos.Longitude = longDouble;
-                                                didWell1 = await supaDB.UpdatePositionGeo(tmpPos);
+                                                didWellPosition = await supaDB.UpdatePositionGeo(tmpPos);
                                             }
                                             else if (SelectedTypeIndex == 2)
                                             {
@@ -621,7 +619,7 @@ namespace GeoCampus.ViewModels
                                                 var tmpPos = await supaDB.GetPositionGeo(infraInSearch.IdPositionGeo);
                                                 tmpPos.Latitude = latDouble;
                                                 tmpPos.Longitude = longDouble;
-                                                didWell1 = await supaDB.UpdatePositionGeo(tmpPos);
+                                                didWellPosition = await supaDB.UpdatePositionGeo(tmpPos);
                                             }
                                             else if (SelectedTypeIndex == 3)
                                             {
@@ -629,10 +627,10 @@ namespace GeoCampus.ViewModels
                                                 var tmpPos = await supaDB.GetPositionGeo(infraInSearch.IdPositionGeo);
                                                 tmpPos.Latitude = latDouble;
                                                 tmpPos.Longitude = longDouble;
-                                                didWell1 = await supaDB.UpdatePositionGeo(tmpPos);
+                                                didWellPosition = await supaDB.UpdatePositionGeo(tmpPos);
                                             }
 
-                                            if (didWell1)
+                                            if (didWellPosition)
                                             {
                                                 await Shell.Current.DisplayAlert("Succès", $"Modification de la position de cette {SelectedType} réussie.", "OK");
                                             }
@@ -682,7 +680,7 @@ namespace GeoCampus.ViewModels
                                             var defaultPath = await supaDB.GetDefaultImInfraPath("GeoCampus.Resources.Images.defaultim.png");
                                             photo.CheminVersDestination = await supaDB.SavePhotoAndReturnURL(defaultPath, Latitude, Longitude);
                                         }
-                                        didWell2 = await supaDB.UpdatePhoto(photo);
+                                        didWellPhoto = await supaDB.UpdatePhoto(photo);
                                     }
                                     else if (SelectedTypeIndex == 1)
                                     {
@@ -698,7 +696,7 @@ namespace GeoCampus.ViewModels
                                             var defaultPath = await supaDB.GetDefaultImInfraPath("GeoCampus.Resources.Images.defaultim.png");
                                             photo.CheminVersDestination = await supaDB.SavePhotoAndReturnURL(defaultPath, Latitude, Longitude);
                                         }
-                                        didWell2 = await supaDB.UpdatePhoto(photo);
+                                        didWellPhoto = await supaDB.UpdatePhoto(photo);
                                     }
                                     else if (SelectedTypeIndex == 2)
                                     {
@@ -714,7 +712,7 @@ namespace GeoCampus.ViewModels
                                             var defaultPath = await supaDB.GetDefaultImInfraPath("GeoCampus.Resources.Images.defaultim.png");
                                             photo.CheminVersDestination = await supaDB.SavePhotoAndReturnURL(defaultPath, Latitude, Longitude);
                                         }
-                                        didWell2 = await supaDB.UpdatePhoto(photo);
+                                        didWellPhoto = await supaDB.UpdatePhoto(photo);
                                     }
                                     else if (SelectedTypeIndex == 3)
                                     {
@@ -730,10 +728,10 @@ namespace GeoCampus.ViewModels
                                             var defaultPath = await supaDB.GetDefaultImInfraPath("GeoCampus.Resources.Images.defaultim.png");
                                             photo.CheminVersDestination = await supaDB.SavePhotoAndReturnURL(defaultPath, Latitude, Longitude);
                                         }
-                                        didWell2 = await supaDB.UpdatePhoto(photo);
+                                        didWellPhoto = await supaDB.UpdatePhoto(photo);
                                     }
 
-                                    if (didWell2)
+                                    if (didWellPhoto)
                                     {
                                         await Shell.Current.DisplayAlert("Succès", $"Modification de la photo de cette {SelectedType} réussie.", "OK");
                                     }

@@ -110,8 +110,8 @@ public partial class PagePrincipalViewModel : BaseViewModel
     private MemoryLayer pointsLayer;
     private MemoryLayer lineLayer;
 
-    private ICollection<IStyle> styles;
-    private ICollection<IStyle> styles1;
+    private ICollection<IStyle> outlineStyles;
+    private ICollection<IStyle> lineStyles;
 
     private MemoryLayer myLoc;
 
@@ -178,7 +178,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
         // The wide dark red line sits under the narrower violet one, which gives the route an
         // outline.
-        styles = new List<IStyle>
+        outlineStyles = new List<IStyle>
         {
             new VectorStyle
             {
@@ -186,7 +186,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
             }
         };
 
-        styles1 = new List<IStyle>()
+        lineStyles = new List<IStyle>()
         {
             new VectorStyle() { Line = new Pen { Color = Mapsui.Styles.Color.BlueViolet, PenStrokeCap = PenStrokeCap.Round, StrokeJoin = StrokeJoin.Round, Width = 8 } }
         };
@@ -353,9 +353,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
         // This makes the bearing relative to the compass heading. For example, a bearing of 30
         // with a heading of 350 gives (30 - 350 + 360) % 360 = 40, so the arrow turns 40 degrees
         // clockwise.
-        var tmp2 = ((brng - direction + 360.0) % 360.0);
-
-        return tmp2;
+        return (brng - direction + 360.0) % 360.0;
     }
 
     private void UpdateRouteWhileMoving(Position userPosition)
@@ -375,10 +373,10 @@ public partial class PagePrincipalViewModel : BaseViewModel
                         // taken. Every call is O(n) over the whole route.
                         foreach(var coord in coordinates)
                         {
-                            var tmp1 = new Location(userPosition.Latitude, userPosition.Longitude);
+                            var userLocation = new Location(userPosition.Latitude, userPosition.Longitude);
                             MPoint mpoint = SphericalMercator.ToLonLat(new MPoint(coord.X, coord.Y));
-                            var tmp2 = new Location(mpoint.Y, mpoint.X);
-                            distance = Location.CalculateDistance(tmp1, tmp2, DistanceUnits.Kilometers);
+                            var vertexLocation = new Location(mpoint.Y, mpoint.X);
+                            distance = Location.CalculateDistance(userLocation, vertexLocation, DistanceUnits.Kilometers);
                             distanceList.Add(distance);
                         }
 
@@ -423,11 +421,11 @@ public partial class PagePrincipalViewModel : BaseViewModel
                                 {
 
                                         new GeometryFeature {
-                                            Styles = styles,
+                                            Styles = outlineStyles,
                                             Geometry = line
                                         },
                                         new GeometryFeature {
-                                            Styles = styles1,
+                                            Styles = lineStyles,
                                             Geometry = line
                                         }
                                 },
@@ -486,11 +484,11 @@ public partial class PagePrincipalViewModel : BaseViewModel
             {
 
                     new GeometryFeature {
-                        Styles = styles,
+                        Styles = outlineStyles,
                         Geometry = route
                     },
                     new GeometryFeature {
-                        Styles = styles1,
+                        Styles = lineStyles,
                         Geometry = route
                     }
             },
@@ -832,11 +830,11 @@ public partial class PagePrincipalViewModel : BaseViewModel
                         UpdateRouteWhileMoving(e.Position);
 
                         // Vérifie si on est proche de la destination
-                        var tmp1 = new Location(e.Position.Latitude, e.Position.Longitude);
+                        var userLocation = new Location(e.Position.Latitude, e.Position.Longitude);
                         // The target to is held in lon/lat, so Y is the latitude and X is the
                         // longitude.
-                        var tmp2 = new Location(to.Y, to.X);
-                        distance = Location.CalculateDistance(tmp1, tmp2, DistanceUnits.Kilometers);
+                        var destination = new Location(to.Y, to.X);
+                        distance = Location.CalculateDistance(userLocation, destination, DistanceUnits.Kilometers);
 
                         // Arrival is declared within 25 metres, because distance is measured in
                         // kilometres, so 25 / 1000.0 is 0.025 km.
@@ -1094,7 +1092,7 @@ public partial class PagePrincipalViewModel : BaseViewModel
     /// Reads the embedded image on every call and returns it as an image source, or null for an
     /// unknown type or a missing resource.
     /// </summary>
-    private string GetBitmapId(string typeStruct)
+    private string GetImageSource(string typeStruct)
     {
         try
         {
@@ -1159,11 +1157,11 @@ public partial class PagePrincipalViewModel : BaseViewModel
         // location.
         double offsety = 335;
 
-        var bitmapId = GetBitmapId(type);
+        var imageSource = GetImageSource(type);
 
         return new ImageStyle
         {
-            Image = bitmapId,
+            Image = imageSource,
             Offset = new Offset(0.0, offsety),
             SymbolScale = 0.07,
         };
@@ -1191,11 +1189,11 @@ public partial class PagePrincipalViewModel : BaseViewModel
 
     private ImageStyle CreateStyleMyLocation(string type)
     {
-        var bitmapId = GetBitmapId(type);
+        var imageSource = GetImageSource(type);
 
         return new ImageStyle
         {
-            Image = bitmapId,
+            Image = imageSource,
             SymbolScale = 0.03
         };
     }

@@ -1,6 +1,6 @@
 namespace GeoCampus.Views;
 
-public partial class GestCompte : global::Microsoft.Maui.Controls.ContentPage
+public partial class GestCompte : ContentPage
 {
     public GestCompte()
     {
