@@ -39,9 +39,7 @@ namespace GeoCampus.DBs
             // written to the file.
             Database = new SQLiteAsyncConnection(
                 ConstantsDBInfos.DatabasePath,
-                SQLiteOpenFlags.ReadWrite |
-                SQLiteOpenFlags.Create |
-                SQLiteOpenFlags.SharedCache,
+                ConstantsDBInfos.Flags,
                 true
                 );
 

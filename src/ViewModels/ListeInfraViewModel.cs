@@ -86,7 +86,7 @@ public partial class ListeInfraViewModel : BaseViewModel
     public ICommand CommandSearchResultsDependingOnSelectedType { get; private set; }
     #endregion
 
-    #region suppose
+    #region popup et client
     private DetailStructureInList Detail;
 
     private Client SupaClient { get; set; }
@@ -152,32 +152,27 @@ public partial class ListeInfraViewModel : BaseViewModel
                     {
                         case 0:
                             {
-                                var structures = await supaDataBase.GetInfras();
-                                Structures = structures;
+                                Structures = await supaDataBase.GetInfras();
                             }
                             break;
                         case 1:
                             {
-                                var structures = await supaDataBase.GetSalles();
-                                Structures = structures;
+                                Structures = await supaDataBase.GetSalles();
                             }
                             break;
                         case 2:
                             {
-                                var structures = await supaDataBase.GetSallesParti();
-                                Structures = structures;
+                                Structures = await supaDataBase.GetSallesParti();
                             }
                             break;
                         case 3:
                             {
-                                var structures = await supaDataBase.GetSurfaces();
-                                Structures = structures;
+                                Structures = await supaDataBase.GetSurfaces();
                             }
                             break;
                         case 4:
                             {
-                                var structures = await supaDataBase.GetStructures();
-                                Structures = structures;
+                                Structures = await supaDataBase.GetStructures();
                             }
                             break;
 
@@ -230,8 +225,7 @@ public partial class ListeInfraViewModel : BaseViewModel
                             {
                                 IsBusy = true;
 
-                                var structuresList = await supaDataBase.GetStructures(Query);
-                                Structures = structuresList;
+                                Structures = await supaDataBase.GetStructures(Query);
 
                                 NumberOfSearchResults = Structures.Count;
                                 IsBusy = false;
@@ -254,32 +248,27 @@ public partial class ListeInfraViewModel : BaseViewModel
                                 {
                                     case 0:
                                     {
-                                        var structures = await supaDataBase.GetInfras(Query);
-                                        Structures = structures;
+                                        Structures = await supaDataBase.GetInfras(Query);
                                     }
                                     break;
                                     case 1:
                                     {
-                                        var structures = await supaDataBase.GetSalles(Query);
-                                        Structures = structures;
+                                        Structures = await supaDataBase.GetSalles(Query);
                                     }
                                     break;
                                     case 2:
                                     {
-                                        var structures = await supaDataBase.GetSallesParti(Query);
-                                        Structures = structures;
+                                        Structures = await supaDataBase.GetSallesParti(Query);
                                     }
                                     break;
                                     case 3:
                                     {
-                                        var structures = await supaDataBase.GetSurfaces(Query);
-                                        Structures = structures;
+                                        Structures = await supaDataBase.GetSurfaces(Query);
                                     }
                                     break;
                                     case 4:
                                     {
-                                        var structures = await supaDataBase.GetStructures(Query);
-                                        Structures = structures;
+                                        Structures = await supaDataBase.GetStructures(Query);
                                     }
                                     break;
 

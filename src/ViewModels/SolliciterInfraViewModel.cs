@@ -97,7 +97,7 @@ namespace GeoCampus.ViewModels
             CommandClearSearchResults = new RelayCommand(ClearSearchResults);
             CommandSearchResultsDependingOnSelectedType = new RelayCommand(SearchResultsDependingOnSelectedType);
         }
-        private object StructSollicitated;
+        private SalleGet StructSollicitated;
         private DetailStructureSolliciter Detail;
         /// <summary>
         /// Accepts a period only in three cases: the end falls on a later day than the start (any
@@ -112,7 +112,7 @@ namespace GeoCampus.ViewModels
             // period from 23:30 to 00:10 the next day is accepted.
             if (DateDebut.Date < DateFin.Date)
                 return true;
-            // The same-day branch at line 119 does not recheck the current time, so the check
+            // The same-day branch below does not recheck the current time, so the check
             // against the clock has to come first.
             if (DateDebut.Date == DateTime.Now.Date)
             {
@@ -169,9 +169,8 @@ namespace GeoCampus.ViewModels
                 if (supa.CheckInternet())
                 {
                     // The availability check comes before the confirmation dialog, so the user is
-                    // never asked to confirm a slot that is already taken. StructSollicitated is
-                    // cast to SalleGet throughout this method.
-                    if (await supa.CheckDisponibilite(((SalleGet)StructSollicitated).Id, dated, datef))
+                    // never asked to confirm a slot that is already taken.
+                    if (await supa.CheckDisponibilite(StructSollicitated.Id, dated, datef))
                     {
                         var ans = await Shell.Current.DisplayAlert("Confirmation", "Êtes-vous sûr de vouloir envoyer cette demande ? Il vous sera impossible de modifier son contenu après son envoie.", "Oui", "Non");
                         if (ans)
@@ -179,9 +178,9 @@ namespace GeoCampus.ViewModels
                             Demande demande = new();
                             // At most one request per structure is allowed. It is checked after
                             // confirmation and before the owner's account is fetched.
-                            if (!await supa.CheckDemandeAlreadyExist(((SalleGet)StructSollicitated).Id))
+                            if (!await supa.CheckDemandeAlreadyExist(StructSollicitated.Id))
                             {
-                                var receverC = await supa.GetAccount(((SalleGet)StructSollicitated).Proprio);
+                                var receverC = await supa.GetAccount(StructSollicitated.Proprio);
                                 if (string.IsNullOrWhiteSpace(Objet))
                                     demande.Objet = "Sollicitation de la structure " + NomField;
                                 else
@@ -197,8 +196,8 @@ namespace GeoCampus.ViewModels
                                 demande.DateDebut = dated.ToString();
                                 demande.DateFin = datef.ToString();
                                 demande.DateEnvoie = datee.ToString();
-                                demande.IdStruct = ((SalleGet)StructSollicitated).Id;
-                                demande.NomCompteReceveur = ((SalleGet)StructSollicitated).Proprio;
+                                demande.IdStruct = StructSollicitated.Id;
+                                demande.NomCompteReceveur = StructSollicitated.Proprio;
                                 if (await supa.CreateDemande(demande))
                                 {
                                     // Once the request is saved, the e-mail is retried each time
@@ -224,7 +223,7 @@ namespace GeoCampus.ViewModels
                     }
                     else
                     {
-                        var durée = await supa.GetOccupationPeriod(((SalleGet)StructSollicitated).Id);
+                        var durée = await supa.GetOccupationPeriod(StructSollicitated.Id);
                         await Shell.Current.DisplayAlert("Navré", "Cette période chevauche une autre période d'occupation de cette structure existante : " + durée + ". Choisissez-en une autre.", "OK");
                     }
                 }
@@ -245,9 +244,8 @@ namespace GeoCampus.ViewModels
             SupaDataBase sup = new(SupaClient);
             // The search selection is stored so it can be used by CommandEnvoie after the page
             // changes.
-            var structSolli = (SalleGet)SelectedStructInSearch;
-            StructSollicitated = structSolli;
-            if (await sup.CheckDemandeCanBeSent(((SalleGet)StructSollicitated).Proprio))
+            StructSollicitated = (SalleGet)SelectedStructInSearch;
+            if (await sup.CheckDemandeCanBeSent(StructSollicitated.Proprio))
             {
                 await Shell.Current.GoToAsync("MenuEnvoieDeman", true);
                 // A short pause lets the navigation begin before the details popup created by
