@@ -7,9 +7,9 @@ namespace GeoCampus.DBs
         public const string DatabaseFilename = "GeoCampus.db3";
 
         public const SQLiteOpenFlags Flags =
-            // open the database more readwrite 
+            // open the database in read/write mode
             SQLiteOpenFlags.ReadWrite |
-            // Create the database more if it doesn't exist
+            // Create the database if it doesn't exist
             SQLiteOpenFlags.Create |
             // Enable multi-threaded database access
             SQLiteOpenFlags.SharedCache;

@@ -5,8 +5,8 @@ using System.Windows.Input;
 namespace GeoCampus.ViewModels
 {
     /// <summary>
-    /// Staff dashboard: each command opens one screen through Shell navigation, and logout asks for
-    /// confirmation before leaving.
+    /// School admin dashboard: each command opens one screen through Shell navigation, and logout
+    /// asks for confirmation before leaving.
     /// </summary>
     public class DashboardAdminEViewModel : BaseViewModel
     {

@@ -4,8 +4,8 @@ using System.Windows.Input;
 namespace GeoCampus.ViewModels
 {
     /// <summary>
-    /// Manager dashboard: same pattern as the staff one, with one command per management or list
-    /// screen.
+    /// University admin dashboard: same pattern as the school admin one, with one command per
+    /// management or list screen.
     /// </summary>
     public class DashboardAdminUViewModel:BaseViewModel
     {
@@ -138,7 +138,7 @@ namespace GeoCampus.ViewModels
         }
 
         /// <summary>
-        /// Same confirmation flow as the staff dashboard: only "OUI" navigates back with "..".
+        /// Same confirmation flow as the school admin dashboard: only "OUI" navigates back with "..".
         /// </summary>
         async void Deco()
         {

@@ -123,7 +123,7 @@ namespace GeoCampus.Views
             });
         }
 
-        // Modèle d'affichage d'une salle dans la liste du panel du bâtiment
+        // Modèle d'affichage d'une salle dans la liste des résultats de recherche
         private static DataTemplate CreerTemplateSalle()
         {
             // The factory runs once per displayed room, so each row gets its own controls.
