@@ -22,7 +22,8 @@ internal sealed class GeolocatorImplementation : IGeolocator
     Location lastReported;
     bool subscribed;
 
-    public bool IsListening { get; private set; }
+    // Vrai entre un StartListeningAsync réussi et StopListeningAsync.
+    bool listening;
 
     public event EventHandler<PositionEventArgs> PositionChanged;
 
@@ -40,7 +41,7 @@ internal sealed class GeolocatorImplementation : IGeolocator
             throw new ArgumentOutOfRangeException(nameof(minimumDistance));
         }
 
-        if (IsListening)
+        if (listening)
         {
             throw new InvalidOperationException("This Geolocator is already listening");
         }
@@ -70,7 +71,7 @@ internal sealed class GeolocatorImplementation : IGeolocator
             return false;
         }
 
-        IsListening = true;
+        listening = true;
         return true;
     }
 
@@ -83,7 +84,7 @@ internal sealed class GeolocatorImplementation : IGeolocator
         }
 
         Unsubscribe(geolocation);
-        IsListening = false;
+        listening = false;
         return Task.FromResult(true);
     }
 
@@ -145,7 +146,7 @@ internal sealed class GeolocatorImplementation : IGeolocator
         if (!geolocation.IsListeningForeground)
         {
             Unsubscribe(geolocation);
-            IsListening = false;
+            listening = false;
         }
 
         PositionError?.Invoke(this, new PositionErrorEventArgs(error));

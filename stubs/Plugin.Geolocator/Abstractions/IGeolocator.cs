@@ -3,9 +3,6 @@ namespace Plugin.Geolocator.Abstractions;
 
 public interface IGeolocator
 {
-    /// <summary>Vrai entre un StartListeningAsync réussi et StopListeningAsync.</summary>
-    bool IsListening { get; }
-
     /// <summary>Nouvelle position reçue pendant l'écoute.</summary>
     event EventHandler<PositionEventArgs> PositionChanged;
 
